@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using Dungeonator;
-using Gunfig;
-using Gungeon;
 using Alexandria.DungeonAPI;
 using HarmonyLib;
 using LoopTheGungeon.Config;
@@ -15,8 +13,6 @@ using LoopTheGungeon.Core;
 using LoopTheGungeon.Util;
 using LoopTheGungeon.Visuals;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 
 namespace LoopTheGungeon
@@ -128,7 +124,7 @@ namespace LoopTheGungeon
 
                 try
                 {
-                    ETGModConsole.Commands.AddGroup("loop", _ => { });
+                    ETGModConsole.Commands.AddGroup("loop", ConsoleCommands.HandleDevCommand);
                 }
                 catch (Exception ex) { Logger.LogError($"[{NAME}] AddGroup(loop) failed: {ex}"); }
             }
@@ -202,12 +198,12 @@ namespace LoopTheGungeon
 
             // Best-effort cleanup for heavy global side effects
             try { ProjectileSpeedScaler.RestoreBaselineNow(); } catch { }
-            try { ButtonSpritesOverride.ClearRuntimeCaches(clearCachedTextures: true); } catch { }
+            try { ButtonSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: true); } catch { }
             try
             {
                 LoopManager.ResetMasteryShrineRuntime();
                 ShrineSpritesOverride.TryResetMasteryShrineVisuals();
-                ShrineSpritesOverride.ClearRuntimeCaches(clearCache: true);
+                ShrineSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: true);
             }
             catch { }
         }

@@ -193,7 +193,7 @@ namespace LoopTheGungeon.Console
 		// ---------------------------------------------------------
 		// Sets the loop counter to an absolute value taken from the first argument.
 		// A value of 0 resets to the loop beginning. The scaling summary is printed afterwards.
-		private static void HandleDevCommand(string[] args)
+		internal static void HandleDevCommand(string[] args)
 		{
 			if (args == null || args.Length < 1)
 			{
@@ -225,7 +225,7 @@ namespace LoopTheGungeon.Console
 			LoopManager.ResetNoticeEmitted = false;
 
 			// Refresh HP/speed scaling.
-			try { ScalingRefresh.RefreshAll(); } catch { }
+			try { Util.ScalingRefresh.RefreshAll(); } catch { }
 
             // Only a reset to loop 0 clears clone, probe and mastery shrine state.
             if (targetLoop == 0)

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Dungeonator;
-using Gungeon;
-using Pathfinding;
 using UnityEngine;
 using Random = UnityEngine.Random;
 using Alexandria.ItemAPI;
@@ -395,7 +393,7 @@ namespace LoopTheGungeon.Content
 
             // The first entry of AllPlayers stands in when there is no primary player. A requested
             // value of zero or less leaves the has-requested flag unset.
-            if (GunfigManager.GetCurrentPaymentMode() == LoopPaymentMode.MasterRounds)
+            if (GunfigManager.GetCurrentPaymentMode() == GunfigManager.PaymentMode.MasterRound)
             {
                 var pc = GameManager.Instance?.PrimaryPlayer;
                 if (pc == null)

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Dungeonator;
 using LoopTheGungeon.Core;
-using LoopTheGungeon.Hell;
 using LoopTheGungeon.Visuals;
 using UnityEngine;
 

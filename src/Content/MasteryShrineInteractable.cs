@@ -2192,7 +2192,7 @@ namespace LoopTheGungeon.Content
                 GameUIRoot.Instance.DisplayPlayerConversationOptions(p, null, acceptText, declineText);
 
                 int resp = -1;
-                while (!GameUIRoot.Instance.GetPlayerConversationResponse(ref resp))
+                while (!GameUIRoot.Instance.GetPlayerConversationResponse(out resp))
                     yield return null;
 
                 onDone?.Invoke(resp);

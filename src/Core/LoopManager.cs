@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Dungeonator;
-using Pathfinding;
 using LoopTheGungeon.Config;
-using LoopTheGungeon.Content.MasteryShrineInteractable;
-using LoopTheGungeon.Core.Combat;
-using LoopTheGungeon.Localization;
+using static LoopTheGungeon.Content.MasteryShrineInteractable;
 using LoopTheGungeon.Patches;
 using LoopTheGungeon.Util;
-using HellRage;
+using static HellRage;
 
 namespace LoopTheGungeon.Core
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using GungeonAPI;
-using LoopTheGungeon.Powers;
 using LoopTheGungeon.Enemies;
-using LoopTheGungeon.Misc;
 
 namespace LoopTheGungeon.Core
 {

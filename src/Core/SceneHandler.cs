@@ -308,7 +308,7 @@ namespace LoopTheGungeon.Core
             LoopTheGungeon.Patches.DragunLootPatch.ResetRuntime();
             LoopTheGungeon.Patches.NpcState.ClearAll();
 
-            try { LoopTheGungeon.Visuals.ButtonSpritesOverride.ClearRuntimeCaches(restoreVisuals: false); } catch { }
+            try { LoopTheGungeon.Visuals.ButtonSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: false); } catch { }
         }
 
         private static void TryResetShrineVisualsCaches()
@@ -316,7 +316,7 @@ namespace LoopTheGungeon.Core
             try
             {
                 LoopTheGungeon.Visuals.ShrineSpritesOverride.TryResetMasteryShrineVisuals();
-                LoopTheGungeon.Visuals.ShrineSpritesOverride.ClearRuntimeCaches(restoreVisuals: false);
+                LoopTheGungeon.Visuals.ShrineSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: false);
             }
             catch { }
         }

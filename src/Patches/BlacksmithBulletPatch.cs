@@ -1,5 +1,4 @@
 using System;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 

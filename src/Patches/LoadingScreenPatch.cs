@@ -1,6 +1,6 @@
 using Alexandria.ItemAPI;
 using HarmonyLib;
-using LoopTheGungeon.Core.LoopManager;
+using static LoopTheGungeon.Core.LoopManager;
 using UnityEngine;
 
 namespace LoopTheGungeon.Patches

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Dungeonator;
-using Gungeon;
 using HarmonyLib;
 using UnityEngine;
 using LoopTheGungeon.Core;
@@ -284,11 +283,11 @@ namespace LoopTheGungeon.Patches
             try { Util.ScalingRefresh.RefreshAll(); } catch { }
             try { Util.PastTransitionState.Reset(); } catch { }
             try { HellRage.ResetRageStacksForAllPlayers(); } catch { }
-            try { Visuals.ButtonSpritesOverride.ClearRuntimeCaches(clearResumedGate: false); } catch { }
+            try { Visuals.ButtonSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: false); } catch { }
             try
             {
                 Visuals.ShrineSpritesOverride.TryResetMasteryShrineVisuals();
-                Visuals.ShrineSpritesOverride.ClearRuntimeCaches(clearMasteryResolvedQueue: false);
+                Visuals.ShrineSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: false);
             }
             catch { }
             // Set last, after every clear step above has run.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Dungeonator;
-using Pathfinding;
 using UnityEngine;
 using LoopTheGungeon.Core;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using tk2dRuntime.TileMap;
 
 namespace LoopTheGungeon.Visuals
 {
@@ -127,23 +126,23 @@ namespace LoopTheGungeon.Visuals
                     {
                         if (spent)
                         {
-                            statueTex = LoopTheGungeon.ModTextures.MasteryShrine.StatueLegendSpentTex;
+                            statueTex = ModTextures.MasteryShrine.StatueLegendSpentTex;
                             statueInternalKey = INTERNAL_STATUE_LEGEND_SPENT;
                         }
                         else
                         {
-                            statueTex = LoopTheGungeon.ModTextures.MasteryShrine.StatueLegendPreTex;
+                            statueTex = ModTextures.MasteryShrine.StatueLegendPreTex;
                             statueInternalKey = INTERNAL_STATUE_LEGEND_PRE;
                         }
                     }
                     else if (spent)
                     {
-                        statueTex = LoopTheGungeon.ModTextures.MasteryShrine.StatueSpentTex;
+                        statueTex = ModTextures.MasteryShrine.StatueSpentTex;
                         statueInternalKey = INTERNAL_STATUE_SPENT;
                     }
                     else
                     {
-                        statueTex = LoopTheGungeon.ModTextures.MasteryShrine.StatuePreTex;
+                        statueTex = ModTextures.MasteryShrine.StatuePreTex;
                         statueInternalKey = INTERNAL_STATUE_PRE;
                     }
                     changed |= SwapSpriteSingle(statue, statueTex, statueInternalKey);
@@ -152,8 +151,8 @@ namespace LoopTheGungeon.Visuals
                 if (shrineBase)
                 {
                     Texture2D pedTex = leadLegend
-                        ? LoopTheGungeon.ModTextures.MasteryShrine.PedestalLegendTex
-                        : LoopTheGungeon.ModTextures.MasteryShrine.PedestalNormalTex;
+                        ? ModTextures.MasteryShrine.PedestalLegendTex
+                        : ModTextures.MasteryShrine.PedestalNormalTex;
                     string pedKey = leadLegend ? INTERNAL_PEDESTAL_LEGEND : INTERNAL_PEDESTAL_NORMAL;
                     changed |= SwapSpriteSingle(shrineBase, pedTex, pedKey);
                 }
@@ -190,7 +189,7 @@ namespace LoopTheGungeon.Visuals
                 spr.SetSprite(col, createdId);
                 // Rebuilds the mesh so the new definition's geometry shows immediately.
                 spr.ForceBuild();
-                LoopTheGungeon.ModTextures.Tk2dUpdateMaterialSafe(spr);
+                ModTextures.Tk2dUpdateMaterialSafe(spr);
                 return true;
             }
             catch { return false; }
@@ -422,11 +421,11 @@ namespace LoopTheGungeon.Visuals
                 var baseSprite = buttonObj ? buttonObj.GetComponent<tk2dBaseSprite>() : null;
                 var col = baseSprite ? baseSprite.Collection : null;
                 if (col == null) return;
-                EnsureSpriteInCollection(col, LoopTheGungeon.ModTextures.UI.HellRoundTex, "loop_hell_round");
-                EnsureSpriteInCollection(col, LoopTheGungeon.ModTextures.UI.CoolnessTex, "loop_coolness");
-                EnsureSpriteInCollection(col, LoopTheGungeon.ModTextures.UI.CurseTex, "loop_curse");
-                EnsureSpriteInCollection(col, LoopTheGungeon.ModTextures.UI.GlassTex, "loop_glass");
-                EnsureSpriteInCollection(col, LoopTheGungeon.ModTextures.UI.RageTex, "loop_rage");
+                EnsureSpriteInCollection(col, ModTextures.UI.HellRoundTex, "loop_hell_round");
+                EnsureSpriteInCollection(col, ModTextures.UI.CoolnessTex, "loop_coolness");
+                EnsureSpriteInCollection(col, ModTextures.UI.CurseTex, "loop_curse");
+                EnsureSpriteInCollection(col, ModTextures.UI.GlassTex, "loop_glass");
+                EnsureSpriteInCollection(col, ModTextures.UI.RageTex, "loop_rage");
                 _tabletIconsInstalled = true;
             }
             catch {}
@@ -443,7 +442,7 @@ namespace LoopTheGungeon.Visuals
                 if (gui == null || gui.ConversationBar == null) return;
                 var sprite = gui.ConversationBar.portraitSprite;
                 if (sprite == null || sprite.Atlas == null) return;
-                EnsureSpriteInAtlas(sprite.Atlas, LoopTheGungeon.ModTextures.UI.HellRoundBoxTex, "loop_hell_round_box");
+                EnsureSpriteInAtlas(sprite.Atlas, ModTextures.UI.HellRoundBoxTex, "loop_hell_round_box");
                 _portraitAtlasIconsInstalled = true;
             }
             catch {}

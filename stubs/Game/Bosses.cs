@@ -1,0 +1,99 @@
+// Stand-in for the game (Enter the Gungeon): the bosses and scripted scenes the plugin patches: the
+// Lich's intro and clockhair, the time tube credits, the Dragun's death, and the Lord of the Jammed.
+using System;
+using System.Collections;
+using System.Runtime.CompilerServices;
+using Dungeonator;
+using UnityEngine;
+
+public class LichIntroDoer : BraveBehaviour
+{
+    /// <summary>The Lich fight starts when a player walks in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerWalkedIn(PlayerController player) { }
+}
+
+public class ClockhairController : BraveBehaviour
+{
+    public float ClockhairInDuration = 1.5f;
+    public tk2dSpriteAnimator hourAnimator;
+    public tk2dSpriteAnimator minuteAnimator;
+    public tk2dSpriteAnimator secondAnimator;
+    public float MotionType;
+
+    public void SetMotionType(float motionType) => MotionType = motionType;
+    public void UpdateDistortion(float distortion, float distortCenter, float distortRadius) { }
+    public void UpdateDesat(bool desat, float amount) { }
+
+    public IEnumerator WipeoutDistortionAndFade(float duration)
+    {
+        yield return new WaitForSeconds(duration);
+    }
+}
+
+public class InfinilichDeathController : BraveBehaviour
+{
+    public Vector2 LastEyesTarget;
+
+    /// <summary>After the Lich, the player aims the clockhair; the game runs what this returns.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator HandleClockhair(PlayerController interactor)
+    {
+        yield return null;
+    }
+
+    void UpdateEyes(Vector2 clockhairPosition, bool isInDanger) => LastEyesTarget = clockhairPosition;
+}
+
+public class TimeTubeCreditsController
+{
+    public bool CleanedUp;
+    public bool CorpseHandled;
+
+    public IEnumerator HandleTimeTubeCredits(Vector2 decayCenter, bool skipCredits, GameObject timefallCorpse, int shotPlayerID, bool quickEndShatter = false)
+    {
+        var host = GameManager.Instance;
+        host.StartCoroutine(HandleTimefallCorpse(timefallCorpse));
+        for (int i = 0; i < 5; i++) yield return null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerator HandleTimefallCorpse(GameObject corpse)
+    {
+        yield return null;
+        CorpseHandled = true;
+    }
+
+    public void CleanupLich() => CleanedUp = true;
+    public void Cleanup() => CleanedUp = true;
+}
+
+public class SuperReaperController : BraveBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() { }
+}
+
+public class DraGunRoomPlaceable : DungeonPlaceableBehaviour
+{
+    public bool DraGunKilled;
+}
+
+public class AdvancedDraGunDeathController : BraveBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnBossDeath(Vector2 finalDamageDirection) { }
+}
+
+/// <summary>The Resourceful Rat's punchout fight.</summary>
+public class PunchoutController : MonoBehaviour
+{
+    public bool Won;
+
+    /// <summary>The player has won the fight.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoWinFade(bool skipDelay)
+    {
+        Won = true;
+    }
+}

@@ -1,0 +1,84 @@
+using System.IO;
+using LoopTheGungeon.Config;
+using Xunit;
+
+namespace LoopTheGungeon.Tests
+{
+    public class StartTests
+    {
+        public StartTests() { TestGame.Start(); }
+
+        [Fact]
+        public void Start_AppliesEveryPatchAndBuildsTheMod()
+        {
+            string output = TestGame.AllOutput();
+            Assert.Contains("Harmony patching OK.", output);
+            Assert.DoesNotContain("FAIL", output);
+            Assert.DoesNotContain("failed", output);
+            Assert.NotNull(Core.Scaling.Loops.ToString());
+            Assert.Contains("Loop The Gungeon started LOoOoping!", output);
+            Assert.True(ETGModConsole.CommandDescriptions.ContainsKey("loop_status"));
+            Assert.True(Content.MasterRoundHell.MasterRoundHellID > 0);
+        }
+
+        [Fact]
+        public void DataFile_IsCreatedWithDefaults()
+        {
+            string path = Path.Combine(TestGame.ResourcesDirectory, "data.loopthegungeon.json");
+            Assert.True(File.Exists(path));
+            var data = UnityEngine.JsonUtility.FromJson<DataStorage.Data>(File.ReadAllText(path));
+            Assert.False(data.DebugMode);
+            Assert.False(data.ResumePending);
+        }
+    }
+
+    public class ConsoleTests
+    {
+        public ConsoleTests() { TestGame.Start(); }
+
+        [Fact]
+        public void LoopStatus_AtLoopZero_SaysTheLoopIsOutThere()
+        {
+            TestGame.SetLoop(0);
+            Assert.Contains("The loop is still out there.", TestGame.Command("loop_status"));
+        }
+
+        [Fact]
+        public void LoopCommand_SetsTheLoopAndStatusShowsIt()
+        {
+            TestGame.SetLoop(0);
+            string set = TestGame.Command("loop 2");
+            Assert.Contains("[LOOP DEV] Loop set to 2:", set);
+            Assert.Contains("[BOSSES]", set);
+            Assert.Contains("[ENEMIES]", set);
+            Assert.Contains("[ECONOMY]", set);
+            Assert.Equal(2, Plugin.GlobalLoopOffset);
+
+            string status = TestGame.Command("loop_status");
+            Assert.Contains("[LOOP STATUS]", status);
+            Assert.Contains("Loop 2", status);
+            Assert.Contains("[RUN TIME]", status);
+
+            Assert.Contains("[LOOP DEV] Loop reset (was Loop 2).", TestGame.Command("loop 0"));
+        }
+
+        [Theory]
+        [InlineData("loop x")]
+        [InlineData("loop")]
+        public void LoopCommand_WithoutANumber_IsRefused(string line)
+        {
+            TestGame.SetLoop(1);
+            Assert.Contains("Dev command - invalid arguments.", TestGame.Command(line));
+            Assert.Equal(1, Plugin.GlobalLoopOffset);
+            TestGame.SetLoop(0);
+        }
+
+        [Fact]
+        public void LoopCommand_Negative_GivesZero()
+        {
+            TestGame.SetLoop(3);
+            TestGame.Command("loop -4");
+            Assert.Equal(0, Plugin.GlobalLoopOffset);
+        }
+    }
+}
