@@ -30,6 +30,35 @@ namespace LoopTheGungeon.Tests
             Assert.False(data.DebugMode);
             Assert.False(data.ResumePending);
         }
+
+        [Fact]
+        public void DebugMode_InTheDataFile_SwitchesOnTheLoopDebugLines()
+        {
+            string path = Path.Combine(TestGame.ResourcesDirectory, "data.loopthegungeon.json");
+            var boss = AIActor.Spawn(EnemyDatabase.GetOrLoadByGuid(GameData.EnemyGuids["bullet_king"]), new IntVector2(5, 5), null);
+            TestGame.Frames(1);
+            try
+            {
+                int quiet = TestGame.Mark();
+                Patches.BossDpsCapPatch.ApplyBossDpsCapSettingToExistingBosses(true);
+                Patches.BossDpsCapPatch.ApplyBossDpsCapSettingToExistingBosses(false);
+                Assert.DoesNotContain("[LOOP]", TestGame.Since(quiet));
+
+                File.WriteAllText(path, File.ReadAllText(path).Replace("\"DebugMode\": false", "\"DebugMode\": true"));
+                DataStorage.Init();
+                int mark = TestGame.Mark();
+                Patches.BossDpsCapPatch.ApplyBossDpsCapSettingToExistingBosses(true);
+                Assert.Contains("[LOOP] Boss DPS cap removed", TestGame.Since(mark));
+            }
+            finally
+            {
+                File.WriteAllText(path, File.ReadAllText(path).Replace("\"DebugMode\": true", "\"DebugMode\": false"));
+                DataStorage.Init();
+                Patches.BossDpsCapPatch.ApplyBossDpsCapSettingToExistingBosses(false);
+                UnityEngine.Object.Destroy(boss.gameObject);
+                TestGame.Frames(1);
+            }
+        }
     }
 
     public class ConsoleTests
