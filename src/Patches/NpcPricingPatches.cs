@@ -90,8 +90,8 @@ namespace LoopTheGungeon.Patches
                 int baseFee = st.BlackMarket ? blackMarketCost : tilesetBase;
 
                 // Example: base 25 at mult 1.1 gives 27.5, so 28; the half fee 13 gives 14.3, so
-                // 15. Never below 1.
-                int desired = Mathf.Max(1, Mathf.CeilToInt(baseFee * mult));
+                // 15. Never below 1. Float error is rounded off first (25 x 1.2 gives 30.0000019).
+                int desired = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(baseFee * mult, 4)));
 
                 int before = value;
                 if (before != desired)

@@ -19,6 +19,7 @@ public class PickupObject : BraveBehaviour
     public bool ShouldBeExcludedFromShops;
     public int ForcedPositionInAmmonomicon = -1;
     public string itemName = "";
+    public int PurchasePrice;
 
     public string DisplayName => encounterTrackable != null ? encounterTrackable.DisplayName : itemName;
 }
@@ -38,6 +39,7 @@ public class PassiveItem : PickupObject
         Owner = player;
         player.passiveItems.Add(this);
         transform.SetParent(player.transform, false);
+        transform.localPosition = Vector3.zero;
         DontDestroyOnLoad(gameObject);
         player.stats.RecalculateStats(player);
     }
@@ -361,13 +363,10 @@ public class SellCellController : DungeonPlaceableBehaviour
     public System.Collections.IEnumerator HandleSoldItem(PickupObject targetItem)
     {
         yield return null;
-        int value = targetItem is ShopValue sv ? sv.SellValue : 0;
-        int payout = Mathf.Clamp(value, 0, 200);
+        int payout = Mathf.Clamp(Mathf.CeilToInt(targetItem.PurchasePrice * 0.5f), 0, 200);
         var player = GameManager.Instance.BestActivePlayer;
         player.carriedConsumables.Currency += payout;
         if (targetItem is BasicStatPickup bsp && bsp.IsMasteryToken) m_masteryRoundsSold++;
         UnityEngine.Object.Destroy(targetItem.gameObject);
     }
-
-    public interface ShopValue { int SellValue { get; } }
 }

@@ -46,4 +46,14 @@ public class PlayMakerFSM : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    /// <summary>Host side: the NPC's FSM taking its price: its SetFsmInt action stores the price in the
+    /// int variable, then the coins taken from the player are what the variable holds.</summary>
+    public int Charge(PlayerController player, string variable, int price)
+    {
+        var v = Fsm.Variables.GetFsmInt(variable);
+        v.Value = price;
+        player.carriedConsumables.Currency -= v.Value;
+        return v.Value;
+    }
 }
