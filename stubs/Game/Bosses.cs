@@ -77,6 +77,14 @@ public class SuperReaperController : BraveBehaviour
 public class DraGunRoomPlaceable : DungeonPlaceableBehaviour
 {
     public bool DraGunKilled;
+
+    /// <summary>The Dragun has died: the room marks it killed and drops its reward, the Obsidian
+    /// Shell Casing (350), where the Dragun fell.</summary>
+    public void DraGunDied(Vector2 position)
+    {
+        DraGunKilled = true;
+        LootEngine.SpawnItem(PickupObjectDatabase.GetById(350).gameObject, position.ToVector3ZUp(), Vector2.zero, 0f, true, true, false);
+    }
 }
 
 public class AdvancedDraGunDeathController : BraveBehaviour
