@@ -277,14 +277,21 @@ public static class SaveManager
         return true;
     }
 
-    /// <summary>The game's midgame save, made through a delegate of the closed Save method as the game's call reaches it.</summary>
+    /// <summary>The game's midgame save, written when a floor is reached. On .NET a Harmony patch of
+    /// Save closed over a class replaces the code shared by all reference types, and that code takes
+    /// the method's instantiation as a hidden first argument, which direct calls do not reach: when
+    /// Save is patched, the call passes it as the runtime would, so the patched Save runs as in the game.</summary>
     internal static void SaveMidGame(GameManager gm)
     {
         var data = new MidGameSaveData(gm.CurrentFloor, GameStatsManager.Instance.GetSessionStatValue(TrackedStats.TIME_PLAYED));
-        var save = (Func<MidGameSaveData, SaveType, int, uint, SaveSlot?, bool>)Delegate.CreateDelegate(
-            typeof(Func<MidGameSaveData, SaveType, int, uint, SaveSlot?, bool>),
-            typeof(SaveManager).GetMethod(nameof(Save)).MakeGenericMethod(typeof(MidGameSaveData)));
-        save(data, MidGameSave, (int)(data.timePlayed / 60f), 1u, null);
+        int minutes = (int)(data.timePlayed / 60f);
+        var closed = typeof(SaveManager).GetMethod(nameof(Save)).MakeGenericMethod(typeof(MidGameSaveData));
+        if (HarmonyLib.Harmony.GetPatchInfo(closed) == null) { Save(data, MidGameSave, minutes, 1u, null); return; }
+        unsafe
+        {
+            var save = (delegate*<IntPtr, MidGameSaveData, SaveType, int, uint, SaveSlot?, bool>)closed.MethodHandle.GetFunctionPointer();
+            save(closed.MethodHandle.Value, data, MidGameSave, minutes, 1u, null);
+        }
     }
 
     public static bool MidGameSaveExists() => _files.ContainsKey(MidGameSave);
