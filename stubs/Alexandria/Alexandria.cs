@@ -87,7 +87,8 @@ namespace Alexandria.ItemAPI
             return obj;
         }
 
-        /// <summary>Gives the item its id and encounter entry, registers it and keeps it as a prefab.</summary>
+        /// <summary>Gives the item its id and encounter entry, registers it (in the loot tables too, as
+        /// the mod API does) and keeps it as a prefab.</summary>
         public static void SetupItem(PickupObject item, string shortDesc, string longDesc, string idPool = "customItems")
         {
             var track = item.gameObject.GetOrAddComponent<EncounterTrackable>();
@@ -96,6 +97,8 @@ namespace Alexandria.ItemAPI
             item.itemName = item.gameObject.name;
             item.PickupObjectId = Math.Max(_nextId++, PickupObjectDatabase.Instance.Objects.Count);
             PickupObjectDatabase.Register(item);
+            var rm = GameManager.Instance?.RewardManager;
+            if (rm != null) (item is Gun ? rm.GunsLootTable : rm.ItemsLootTable).defaultItemDrops.Add(new WeightedGameObject { gameObject = item.gameObject, pickupId = item.PickupObjectId });
             item.gameObject.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(item.gameObject);
         }

@@ -43,6 +43,31 @@ public class InfinilichDeathController : BraveBehaviour
     }
 
     void UpdateEyes(Vector2 clockhairPosition, bool isInDanger) => LastEyesTarget = clockhairPosition;
+
+    void Start() => healthHaver.OnPreDeath += OnBossDeath;
+
+    /// <summary>The Lich dies: the clockhair follows, run by the Lich.</summary>
+    void OnBossDeath(Vector2 finalDamageDirection) => StartCoroutine(HandleClockhair(GameManager.Instance.PrimaryPlayer));
+
+    /// <summary>The Lich as Bullet Hell places it in its boss room: body, health, intro and death.</summary>
+    internal static InfinilichDeathController CreateLich(RoomHandler room)
+    {
+        var go = new GameObject("Infinilich");
+        go.transform.SetParent(room.hierarchyParent, false);
+        go.transform.position = room.area.Center.ToVector3ZUp();
+        go.AddComponent<tk2dSprite>().SetSprite(ResourceCache.ShrineCollection, 0);
+        go.AddComponent<AIAnimator>();
+        var hh = go.AddComponent<HealthHaver>();
+        hh.IsBoss = true;
+        hh.SetHealthMaximum(1000f);
+        hh.ForceSetCurrentHealth(1000f);
+        var actor = go.AddComponent<AIActor>();
+        actor.EnemyGuid = "7c5d5f09911e49b78ae644d2b50ff3bf";
+        actor.ActorName = "Lich";
+        room.RegisterEnemy(actor);
+        go.AddComponent<LichIntroDoer>();
+        return go.AddComponent<InfinilichDeathController>();
+    }
 }
 
 public class TimeTubeCreditsController

@@ -131,7 +131,8 @@ namespace Dungeonator
                     hole.transform.SetParent(smith.hierarchyParent, false);
                     hole.transform.position = (smith.area.Center + new Vector2(0f, -3f)).ToVector3ZUp();
                 }
-                AddRoom("Boss_01", PrototypeDungeonRoom.RoomCategory.BOSS);
+                var bossRoom = AddRoom("Boss_01", PrototypeDungeonRoom.RoomCategory.BOSS);
+                if (tileIndices.tilesetId == GlobalDungeonData.ValidTilesets.HELLGEON) InfinilichDeathController.CreateLich(bossRoom);
             }
             FloorPopulating?.Invoke(this);
         }

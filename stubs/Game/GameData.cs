@@ -58,6 +58,11 @@ public static class GameData
             var gun = Pickup<Gun>(next++, q + " Gun", q);
             rm.GunsLootTable.defaultItemDrops.Add(new WeightedGameObject { gameObject = gun.gameObject, pickupId = gun.PickupObjectId });
         }
+        for (int i = 0; i < 5; i++)
+        {
+            PickupObject c = i < 4 ? Pickup<PassiveItem>(next++, "C Item " + i, PickupObject.ItemQuality.C) : Pickup<Gun>(next++, "C Gun", PickupObject.ItemQuality.C);
+            (i < 4 ? rm.ItemsLootTable : rm.GunsLootTable).defaultItemDrops.Add(new WeightedGameObject { gameObject = c.gameObject, pickupId = c.PickupObjectId });
+        }
         rm.B_Chest = ChestPrefab("Chest_Wood_Two_Items", rm.ItemsLootTable);
         rm.A_Chest = ChestPrefab("Chest_Red", rm.ItemsLootTable);
         rm.S_Chest = ChestPrefab("Chest_Black", rm.ItemsLootTable);
@@ -183,6 +188,7 @@ public static class GameData
         c.hourAnimator = Hand("hour");
         c.minuteAnimator = Hand("minute");
         c.secondAnimator = Hand("second");
+        go.SetActive(true); // the game's prefab is active, and so is each copy of it
         return go;
     }
 }

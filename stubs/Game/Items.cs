@@ -198,7 +198,7 @@ public class RewardManager : ScriptableObject
     public GenericLootTable ItemsLootTable = new GenericLootTable();
     public Chest B_Chest, A_Chest, S_Chest, Synergy_Chest;
 
-    /// <summary>Picks an item of the asked quality from the table (any quality when none matches).</summary>
+    /// <summary>Picks an item of the asked quality from the table (null when none matches).</summary>
     public GameObject GetItemForPlayer(PlayerController player, GenericLootTable tableToUse, PickupObject.ItemQuality targetQuality, List<GameObject> excludedObjects, bool ignorePlayerTraits = false, System.Random safeRandom = null, bool bossStyle = false, List<GameObject> additionalExcludedObjects = null, bool forceSynergyCompletion = false, RewardSource rewardSource = RewardSource.UNSPECIFIED)
     {
         var candidates = tableToUse.defaultItemDrops.elements
@@ -353,6 +353,9 @@ public class BaseShopController : DungeonPlaceableBehaviour
 
 public class SellCellController : DungeonPlaceableBehaviour
 {
+    /// <summary>The game's own master rounds (Keep, Gungeon, Mines, Hollow, Forge): the ones it counts as sold.</summary>
+    static readonly int[] GameMasteryTokenIds = { 469, 471, 468, 470, 467 };
+
     int m_masteryRoundsSold;
     public int MasteryRoundsSold => m_masteryRoundsSold;
 
@@ -365,7 +368,7 @@ public class SellCellController : DungeonPlaceableBehaviour
         int payout = Mathf.Clamp(value, 0, 200);
         var player = GameManager.Instance.BestActivePlayer;
         player.carriedConsumables.Currency += payout;
-        if (targetItem is BasicStatPickup bsp && bsp.IsMasteryToken) m_masteryRoundsSold++;
+        if (Array.IndexOf(GameMasteryTokenIds, targetItem.PickupObjectId) >= 0) m_masteryRoundsSold++;
         UnityEngine.Object.Destroy(targetItem.gameObject);
     }
 

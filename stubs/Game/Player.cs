@@ -60,6 +60,7 @@ public class PlayerController : GameActor
     {
         stats = gameObject.GetOrAddComponent<PlayerStats>();
         gameObject.GetOrAddComponent<HealthHaver>();
+        gameObject.GetOrAddComponent<tk2dSprite>();
         DontDestroyOnLoad(gameObject);
     }
 
