@@ -38,8 +38,8 @@ public static class HellRage
 
         private void OnDestroy()
         {
-            CleanupSubscriptions();
             CleanupBuff(_owner);
+            CleanupSubscriptions();
         }
 
         private void CleanupSubscriptions()

@@ -11,9 +11,12 @@ using static LoopTheGungeon.Content.MasteryShrineInteractable;
 namespace LoopTheGungeon.Tests
 {
     /// <summary>The Mastery Shrine and its offers, Hell Rage, the Hell master round and the Lich's loop.</summary>
-    public class MasteryTests
+    public class MasteryTests : System.IDisposable
     {
         public MasteryTests() { TestGame.Start(); }
+
+        /// <summary>Back to loop 0, which also drops the resume marker the offers write.</summary>
+        public void Dispose() => TestGame.SetLoop(0);
 
         static PlayerController P => TestGame.Player;
 

@@ -58,11 +58,10 @@ public static class GameData
             var gun = Pickup<Gun>(next++, q + " Gun", q);
             rm.GunsLootTable.defaultItemDrops.Add(new WeightedGameObject { gameObject = gun.gameObject, pickupId = gun.PickupObjectId });
         }
-        for (int i = 0; i < 5; i++)
-        {
-            PickupObject c = i < 4 ? Pickup<PassiveItem>(next++, "C Item " + i, PickupObject.ItemQuality.C) : Pickup<Gun>(next++, "C Gun", PickupObject.ItemQuality.C);
-            (i < 4 ? rm.ItemsLootTable : rm.GunsLootTable).defaultItemDrops.Add(new WeightedGameObject { gameObject = c.gameObject, pickupId = c.PickupObjectId });
-        }
+        // More of it: C items, and a C gun and a second gun of the other qualities.
+        for (int i = 0; i < 4; i++) rm.ItemsLootTable.defaultItemDrops.Add(Loot(Pickup<PassiveItem>(next++, "C Item " + i, PickupObject.ItemQuality.C)));
+        foreach (var q in new[] { PickupObject.ItemQuality.C, PickupObject.ItemQuality.B, PickupObject.ItemQuality.A, PickupObject.ItemQuality.S })
+            rm.GunsLootTable.defaultItemDrops.Add(Loot(Pickup<Gun>(next++, q + " Gun", q)));
         rm.B_Chest = ChestPrefab("Chest_Wood_Two_Items", rm.ItemsLootTable);
         rm.A_Chest = ChestPrefab("Chest_Red", rm.ItemsLootTable);
         rm.S_Chest = ChestPrefab("Chest_Black", rm.ItemsLootTable);
@@ -124,6 +123,8 @@ public static class GameData
         PickupObjectDatabase.Register(item);
         return item;
     }
+
+    static WeightedGameObject Loot(PickupObject item) => new WeightedGameObject { gameObject = item.gameObject, pickupId = item.PickupObjectId };
 
     static Chest ChestPrefab(string name, GenericLootTable table)
     {
