@@ -201,8 +201,10 @@ namespace LoopTheGungeon.Tests
             var menu = GunfigManager.gunfig;
             string before = menu.Value(Banish);
             var player = TestGame.Player;
-            var curse = new StatModifier { statToBoost = PlayerStats.StatType.Curse, modifyType = StatModifier.ModifyMethod.ADDITIVE, amount = 10f };
             TestGame.SetLoop(0);
+            // Other tests may leave curse on the player (the shrine's curse offer): this brings it to 10.
+            float amount = 10f - player.stats.GetStatValue(PlayerStats.StatType.Curse);
+            var curse = new StatModifier { statToBoost = PlayerStats.StatType.Curse, modifyType = StatModifier.ModifyMethod.ADDITIVE, amount = amount };
             TestGame.LoadFloor(1);
             try
             {

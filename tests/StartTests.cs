@@ -26,6 +26,9 @@ namespace LoopTheGungeon.Tests
         {
             string path = Path.Combine(TestGame.ResourcesDirectory, "data.loopthegungeon.json");
             Assert.True(File.Exists(path));
+            File.Delete(path);
+            DataStorage.Init();
+            Assert.True(File.Exists(path));
             var data = UnityEngine.JsonUtility.FromJson<DataStorage.Data>(File.ReadAllText(path));
             Assert.False(data.DebugMode);
             Assert.False(data.ResumePending);
