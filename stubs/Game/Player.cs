@@ -60,6 +60,7 @@ public class PlayerController : GameActor
     {
         stats = gameObject.GetOrAddComponent<PlayerStats>();
         gameObject.GetOrAddComponent<HealthHaver>();
+        gameObject.GetOrAddComponent<SpeculativeRigidbody>();
         DontDestroyOnLoad(gameObject);
     }
 
@@ -84,6 +85,30 @@ public class PlayerController : GameActor
     public void SetInputOverride(string reason) => _inputOverrides.Add(reason);
     public void ClearInputOverride(string reason) => _inputOverrides.Remove(reason);
     public void ClearAllInputOverrides() => _inputOverrides.Clear();
+
+    IPlayerInteractable m_lastInteractionTarget;
+
+    /// <summary>The player presses interact, as the game's interaction check does: the nearest
+    /// interactable of the player's room within its range comes in range (OnEnteredRange, the
+    /// previous one OnExitRange), then is interacted with.</summary>
+    public void PressInteract()
+    {
+        IPlayerInteractable nearest = null;
+        float best = float.MaxValue;
+        foreach (var ix in CurrentRoom?.interactableObjects ?? new List<IPlayerInteractable>())
+        {
+            float d = ix.GetDistanceToPoint(CenterPosition), max = ix.GetOverrideMaxDistance();
+            if (d <= (max > 0f ? max : 1.5f) && d < best) { best = d; nearest = ix; }
+        }
+        if (m_lastInteractionTarget is Component c && !c) m_lastInteractionTarget = null;
+        if (nearest != m_lastInteractionTarget)
+        {
+            m_lastInteractionTarget?.OnExitRange(this);
+            nearest?.OnEnteredRange(this);
+            m_lastInteractionTarget = nearest;
+        }
+        nearest?.Interact(this);
+    }
 
     public void ForceFall() => IsFalling = true;
     public void ToggleFollowerRenderers(bool visible) => FollowerRenderersVisible = visible;
