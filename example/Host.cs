@@ -38,14 +38,6 @@ namespace LoopTheGungeon.Example
         }
 
         /// <summary>A player as the game creates one at the character select.</summary>
-        public static PlayerController CreatePlayer()
-        {
-            var go = new GameObject("PlayerRogue");
-            var player = go.AddComponent<PlayerController>();
-            GameManager.Instance.Players.Add(player);
-            player.stats.RecalculateStats(player);
-            player.healthHaver.ForceSetCurrentHealth(player.healthHaver.GetMaxHealth());
-            return player;
-        }
+        public static PlayerController CreatePlayer() => GameManager.Instance.CreatePlayer();
     }
 }

@@ -17,12 +17,12 @@ namespace LoopTheGungeon.Tests
 
         static PlayerController P => TestGame.Player;
         static RoomHandler Smithy => GameManager.Instance.Dungeon.data.rooms.Single(r => r.area.PrototypeRoomName == "Blacksmith_TestRoom");
-        static LoopButtonYesNoInteractable Button => Smithy.interactableObjects.OfType<LoopButtonYesNoInteractable>().Single();
-        static float TimePlayed => GameStatsManager.Instance.GetSessionStatValue(TrackedStats.TIME_PLAYED);
+        internal static LoopButtonYesNoInteractable Button => Smithy.interactableObjects.OfType<LoopButtonYesNoInteractable>().Single();
+        internal static float TimePlayed => GameStatsManager.Instance.GetSessionStatValue(TrackedStats.TIME_PLAYED);
         static bool Landed => GameManager.Instance.CurrentFloor == 1 && !GameManager.Instance.IsLoadingLevel;
 
         /// <summary>Runs body with the settings changed through the settings menu, and puts them back after.</summary>
-        static void WithSettings(Action body, params (string key, string value)[] settings)
+        internal static void WithSettings(Action body, params (string key, string value)[] settings)
         {
             var menu = GunfigManager.gunfig;
             var old = settings.Select(s => (s.key, menu.Value(s.key))).ToArray();
@@ -63,7 +63,7 @@ namespace LoopTheGungeon.Tests
         }
 
         /// <summary>Walks up to the button, presses interact and picks the answer; returns the options shown.</summary>
-        static string[] Talk(int answer)
+        internal static string[] Talk(int answer)
         {
             WalkTo(Button.TalkPoint.position.XY());
             P.PressInteract();
@@ -76,7 +76,7 @@ namespace LoopTheGungeon.Tests
         }
 
         /// <summary>The player steps into the armed rift; frames run until the Keep has loaded.</summary>
-        static void JumpIn(Action eachFrame = null)
+        internal static void JumpIn(Action eachFrame = null)
         {
             var rift = Button.Rift;
             Assert.True(rift.Armed);

@@ -141,7 +141,7 @@ namespace LoopTheGungeon.Tests
         }
 
         /// <summary>Offers the Hell round at a new run's shrine: one rage stack.</summary>
-        static void OfferHellRound()
+        internal static void OfferHellRound()
         {
             var shrine = ShrineOfNewRun();
             Give(MasterRoundHell.MasterRoundHellID);

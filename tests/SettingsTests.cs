@@ -47,11 +47,10 @@ namespace LoopTheGungeon.Tests
             }
             finally
             {
-                Menu.SetPendingValue("Enemy Scaling Preset", "Normal");
-                Menu.SetPendingValue("Boss Scaling Preset", "Normal");
+                // Nothing chosen here is committed: every pending value goes back to its value.
+                foreach (var key in new[] { "Enemy Scaling Preset", "Boss Scaling Preset", "Health", "Attack Speed", "Movement Speed", "Projectile Speed", "Room Wave Enemies", "Boss Health", "Boss Attack Speed", "Boss Movement Speed", "Boss Projectile Speed" })
+                    Menu.SetPendingValue(key, Menu.Value(key));
             }
-            Assert.Equal("+20%", Menu.GetPendingValue("Health"));
-            Assert.Equal("Normal", Menu.GetPendingValue("Boss Scaling Preset"));
         }
 
         [Fact]

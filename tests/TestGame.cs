@@ -23,7 +23,8 @@ namespace LoopTheGungeon.Tests
 
         public static string ResourcesDirectory { get; private set; }
         public static string ConfigDirectory { get; private set; }
-        public static PlayerController Player { get; private set; }
+        /// <summary>The primary player (the game makes a new one on Continue).</summary>
+        public static PlayerController Player => GameManager.Instance.PrimaryPlayer;
 
         sealed class Tee : TextWriter
         {
@@ -46,7 +47,7 @@ namespace LoopTheGungeon.Tests
                 ResourcesDirectory = Path.Combine(root, "Resources");
                 ConfigDirectory = Path.Combine(root, "config");
                 Host.Start(ResourcesDirectory, ConfigDirectory);
-                Player = Host.CreatePlayer();
+                Host.CreatePlayer();
             }
         }
 

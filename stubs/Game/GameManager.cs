@@ -104,6 +104,7 @@ public class GameManager : BraveBehaviour
     public void DelayedQuickRestart(float delay)
     {
         EndSession();
+        SaveManager.InvalidateMidGame();
         _nextLevelIndex = 2;
         StartCoroutine(LoadLevel(delay, 1, null, beginSession: true));
     }
@@ -112,8 +113,22 @@ public class GameManager : BraveBehaviour
     public void DelayedLoadCharacterSelect(float delay, bool unloadGameData = false, bool doMainMenu = false)
     {
         EndSession();
+        // Save & Quit (to the main menu) keeps the midgame save for Continue; any other return ends the run.
+        if (!doMainMenu) SaveManager.InvalidateMidGame();
         _nextLevelIndex = 1;
-        StartCoroutine(LoadLevel(delay, 0, doMainMenu ? "MainMenu" : null));
+        StartCoroutine(LoadLevel(delay, 0, null, unloadPlayers: unloadGameData));
+    }
+
+    /// <summary>A player of the character, as the character select creates one.</summary>
+    public PlayerController CreatePlayer(PlayableCharacters character = PlayableCharacters.Pilot)
+    {
+        var go = new GameObject("Player" + character);
+        var player = go.AddComponent<PlayerController>();
+        player.characterIdentity = character;
+        Players.Add(player);
+        player.stats.RecalculateStats(player);
+        player.healthHaver.ForceSetCurrentHealth(player.healthHaver.GetMaxHealth());
+        return player;
     }
 
     /// <summary>Starts a run from the Breach (the game does this when a player enters the Gungeon).</summary>
@@ -135,13 +150,14 @@ public class GameManager : BraveBehaviour
     {
         var save = SaveManager.LoadMidGame();
         if (save == null || !save.IsValid()) return;
+        if (!PrimaryPlayer) CreatePlayer(save.characterIdentity);
         GameStatsManager.Instance.BeginNewSession();
         GameStatsManager.Instance.RegisterStatChange(TrackedStats.TIME_PLAYED, save.timePlayed);
         _nextLevelIndex = save.levelSaved + 1;
         StartCoroutine(LoadLevel(0f, save.levelSaved, null, fromContinue: true));
     }
 
-    IEnumerator LoadLevel(float delay, int floor, string custom, bool beginSession = false, bool fromContinue = false)
+    IEnumerator LoadLevel(float delay, int floor, string custom, bool beginSession = false, bool fromContinue = false, bool unloadPlayers = false)
     {
         IsLoadingLevel = true;
         var loadingScreen = new GameObject("LoadingScreen");
@@ -153,11 +169,15 @@ public class GameManager : BraveBehaviour
         string sceneName = custom ?? Floors[floor].scene;
         CurrentFloor = custom == null ? floor : -1;
         SceneManager.LoadScene("LoadingDungeon");
+        if (unloadPlayers)
+        {
+            foreach (var p in Players) if (p) Destroy(p.gameObject);
+            Players.Clear();
+        }
         yield return null;
         Dungeon = null;
         SceneManager.LoadScene(sceneName, () =>
         {
-            if (custom == "MainMenu") return;
             var go = new GameObject("Dungeon");
             Dungeon = go.AddComponent<Dungeon>();
             Dungeon.tileIndices.tilesetId = custom == null ? Floors[floor].tileset : GlobalDungeonData.ValidTilesets.CASTLEGEON;
@@ -284,6 +304,7 @@ public static class SaveManager
     internal static void SaveMidGame(GameManager gm)
     {
         var data = new MidGameSaveData(gm.CurrentFloor, GameStatsManager.Instance.GetSessionStatValue(TrackedStats.TIME_PLAYED));
+        if (gm.PrimaryPlayer) data.characterIdentity = gm.PrimaryPlayer.characterIdentity;
         int minutes = (int)(data.timePlayed / 60f);
         var closed = typeof(SaveManager).GetMethod(nameof(Save)).MakeGenericMethod(typeof(MidGameSaveData));
         if (HarmonyLib.Harmony.GetPatchInfo(closed) == null) { Save(data, MidGameSave, minutes, 1u, null); return; }
@@ -296,7 +317,7 @@ public static class SaveManager
 
     public static bool MidGameSaveExists() => _files.ContainsKey(MidGameSave);
     public static MidGameSaveData LoadMidGame() => _files.TryGetValue(MidGameSave, out var o) ? o as MidGameSaveData : null;
-    public static void DeleteMidGame() => _files.Remove(MidGameSave);
+    public static void InvalidateMidGame() { if (LoadMidGame() is MidGameSaveData d) d.invalidated = true; }
 }
 
 public class MidGameSaveData
@@ -304,6 +325,7 @@ public class MidGameSaveData
     public int levelSaved;
     public float timePlayed;
     public bool invalidated;
+    public PlayableCharacters characterIdentity;
     public MidGameSaveData(int levelSaved, float timePlayed) { this.levelSaved = levelSaved; this.timePlayed = timePlayed; }
     public bool IsValid() => !invalidated && levelSaved > 0;
 }

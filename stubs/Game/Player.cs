@@ -112,6 +112,23 @@ public class PlayerController : GameActor
     }
 
     public void ForceFall() => IsFalling = true;
+
+    /// <summary>The game's death of a player: with Clone (311) the player is revived without it and
+    /// the run restarts from the first floor; otherwise, once every player is dead, the run ends and
+    /// the game returns to the Breach.</summary>
+    internal void OnDied()
+    {
+        var gm = GameManager.Instance;
+        if (HasPassiveItem(311))
+        {
+            RemovePassiveItem(311);
+            healthHaver.Revive();
+            gm.SetNextLevelIndex(1);
+            gm.DelayedLoadNextLevel(1f);
+            return;
+        }
+        if (gm.AllPlayers.All(p => !p.healthHaver.IsAlive)) gm.DelayedLoadCharacterSelect(1f);
+    }
     public void ToggleFollowerRenderers(bool visible) => FollowerRenderersVisible = visible;
 
     /// <summary>The game raises this when a room's enemies wake for the player.</summary>
@@ -217,6 +234,7 @@ public class HealthHaver : BraveBehaviour
     public float GetCurrentHealth() => currentHealth;
     public float GetCurrentHealthPercentage() => maximumHealth > 0f ? currentHealth / maximumHealth : 0f;
     public void ForceSetCurrentHealth(float h) => currentHealth = h;
+    public void Revive() { IsDead = false; currentHealth = maximumHealth; }
 
     /// <summary>Sets the boss's damage-per-second cap (negative: uncapped), as the game's boss setup does.</summary>
     public void SetBossDpsCap(float cap) => m_bossDpsCap = cap;
@@ -257,6 +275,7 @@ public class HealthHaver : BraveBehaviour
         IsDead = true;
         currentHealth = 0f;
         if (aiActor != null) aiActor.OnDeath();
+        else GetComponent<PlayerController>()?.OnDied();
     }
 }
 
