@@ -27,6 +27,8 @@ public class AIActor : GameActor
 
     /// <summary>The max HP Black Phantoms get over the base, as the game's jammed enemies do.</summary>
     public const float BlackPhantomHealthMultiplier = 1.5f;
+    /// <summary>The flat max HP Black Phantoms get on top of the multiplier.</summary>
+    public const float BlackPhantomHealthFlatBonus = 5f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
@@ -51,7 +53,7 @@ public class AIActor : GameActor
     {
         if (IsBlackPhantom) return;
         IsBlackPhantom = true;
-        healthHaver.SetHealthMaximum(healthHaver.GetMaxHealth() * BlackPhantomHealthMultiplier, null, true);
+        healthHaver.SetHealthMaximum(healthHaver.GetMaxHealth() * BlackPhantomHealthMultiplier + BlackPhantomHealthFlatBonus, null, true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,7 +61,7 @@ public class AIActor : GameActor
     {
         if (!IsBlackPhantom) return;
         IsBlackPhantom = false;
-        healthHaver.SetHealthMaximum(healthHaver.GetMaxHealth() / BlackPhantomHealthMultiplier, null, true);
+        healthHaver.SetHealthMaximum((healthHaver.GetMaxHealth() - BlackPhantomHealthFlatBonus) / BlackPhantomHealthMultiplier, null, true);
     }
 
     public void HandleReinforcementFallIntoRoom() => HasFallenIntoRoom = true;
@@ -82,6 +84,12 @@ public class BehaviorSpeculator : BraveBehaviour
 {
     public float CooldownScale = 1f;
     public List<BehaviorBase> AttackBehaviors = new List<BehaviorBase>();
+
+    /// <summary>Sets up its behaviours for its actor, as the game's speculator does at start.</summary>
+    void Start()
+    {
+        foreach (var b in AttackBehaviors) b.Init(gameObject, aiActor);
+    }
 
     void Update()
     {
@@ -161,6 +169,12 @@ public class AIBulletBank : BraveBehaviour, Brave.BulletScript.IBulletManager
 public class BulletScriptSource : BraveBehaviour
 {
     public Brave.BulletScript.Bullet RootBullet;
+
+    /// <summary>Runs its bullet script one frame.</summary>
+    void Update()
+    {
+        if (RootBullet != null && !RootBullet.IsEnded) RootBullet.FrameUpdate();
+    }
 }
 
 public class AIAnimator : BraveBehaviour { }
