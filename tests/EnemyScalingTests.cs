@@ -17,10 +17,36 @@ namespace LoopTheGungeon.Tests
         static Gunfig Menu => GunfigManager.gunfig;
         static PlayerController Player => TestGame.Player;
 
-        static void Commit(string key, string value)
+        /// <summary>The settings' default values the jobs use, as the menu starts with them.</summary>
+        static readonly string[,] Defaults =
         {
-            Menu.SetPendingValue(key, value);
-            Menu.CommitPendingValues();
+            { "Health", "+20%" }, { "Attack Speed", "+20%" }, { "Movement Speed", "+20%" }, { "Projectile Speed", "+20%" },
+            { "Room Wave Enemies", "+2" }, { "Boss Health", "+20%" }, { "Boss Attack Speed", "+5%" },
+            { "Boss Movement Speed", "+0%" }, { "Boss Projectile Speed", "+5%" }, { "Break DPS cap", "Nah" },
+        };
+
+        /// <summary>Chooses the defaults (and the given values) in the menu where another test left
+        /// others, and closes it; returns the values to put back.</summary>
+        static Dictionary<string, string> Settings(params string[] keyValues)
+        {
+            var wanted = new Dictionary<string, string>();
+            for (int i = 0; i < Defaults.GetLength(0); i++) wanted[Defaults[i, 0]] = Defaults[i, 1];
+            for (int i = 0; i < keyValues.Length; i += 2) wanted[keyValues[i]] = keyValues[i + 1];
+            var before = new Dictionary<string, string>();
+            foreach (var kv in wanted)
+            {
+                if (Menu.Value(kv.Key) == kv.Value && Menu.GetPendingValue(kv.Key) == kv.Value) continue;
+                before[kv.Key] = Menu.Value(kv.Key);
+                Menu.SetPendingValue(kv.Key, kv.Value);
+            }
+            if (before.Count > 0) Menu.CommitPendingValues();
+            return before;
+        }
+
+        static void PutBack(Dictionary<string, string> before)
+        {
+            foreach (var kv in before) Menu.SetPendingValue(kv.Key, kv.Value);
+            if (before.Count > 0) Menu.CommitPendingValues();
         }
 
         static RoomHandler Room(PrototypeDungeonRoom.RoomCategory category) =>
@@ -32,16 +58,22 @@ namespace LoopTheGungeon.Tests
 
         static float MaxHp(AIActor a) => a.healthHaver.GetMaxHealth();
 
-        /// <summary>Loads the Keep at the given loop.</summary>
-        static void Keep(int loop)
+        /// <summary>Frames for one check of the scaling driver: a little over 0.1 s of real time.</summary>
+        static void CheckInterval() => TestGame.Seconds(0.11f);
+
+        /// <summary>Loads the Keep at the given loop, with the settings' defaults and the given values.</summary>
+        static Dictionary<string, string> Keep(int loop, params string[] settings)
         {
+            var before = Settings(settings);
             TestGame.SetLoop(0);
             TestGame.LoadFloor(1);
             TestGame.SetLoop(loop);
+            return before;
         }
 
-        static void End()
+        static void End(Dictionary<string, string> settings)
         {
+            PutBack(settings);
             TestGame.SetLoop(0);
             foreach (var a in StaticReferenceManager.AllEnemies.ToList()) Object.Destroy(a.gameObject);
             TestGame.Frames(1);
@@ -50,7 +82,7 @@ namespace LoopTheGungeon.Tests
         [Fact]
         public void Hp_NewEnemiesGetTheFloorCurveAndBossesTheirGrowth()
         {
-            Keep(1);
+            var settings = Keep(1);
             try
             {
                 var room = Room(PrototypeDungeonRoom.RoomCategory.NORMAL);
@@ -68,13 +100,13 @@ namespace LoopTheGungeon.Tests
                 Assert.Equal(25.2f, MaxHp(kin2), 3);
                 Assert.Equal(144f, MaxHp(king2), 3);
             }
-            finally { End(); }
+            finally { End(settings); }
         }
 
         [Fact]
         public void Hp_OutsideMaximumBecomesTheBase_AndBlackPhantomKeepsItRight()
         {
-            Keep(1);
+            var settings = Keep(1);
             try
             {
                 var room = Room(PrototypeDungeonRoom.RoomCategory.NORMAL);
@@ -95,13 +127,13 @@ namespace LoopTheGungeon.Tests
                 TestGame.SetLoop(2);
                 Assert.Equal(24f, MaxHp(kin), 3);
             }
-            finally { End(); }
+            finally { End(settings); }
         }
 
         [Fact]
         public void MovementAndAttackSpeed_ScaleAtLoop1_AndComeBackAtLoop0()
         {
-            Keep(1);
+            var settings = Keep(1);
             try
             {
                 var room = Room(PrototypeDungeonRoom.RoomCategory.NORMAL);
@@ -134,7 +166,7 @@ namespace LoopTheGungeon.Tests
                 TestGame.Seconds(0.5f);
                 Assert.Equal(0.5f, shoot.ReloadTimer, 3);
             }
-            finally { End(); }
+            finally { End(settings); }
         }
 
         /// <summary>A bullet script the enemy fires, run each frame by its source.</summary>
@@ -148,7 +180,7 @@ namespace LoopTheGungeon.Tests
         [Fact]
         public void ProjectileSpeed_FloorAndBossRoom_AndR2G2BurstUnscaled()
         {
-            Keep(1);
+            var settings = Keep(1);
             try
             {
                 Assert.Equal(1.2f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
@@ -165,22 +197,23 @@ namespace LoopTheGungeon.Tests
                 Assert.Equal(1f, plain.LastFrameTimeScale, 4);
 
                 Room(PrototypeDungeonRoom.RoomCategory.BOSS).OnEntered(Player);
-                TestGame.Seconds(0.1f);
+                CheckInterval();
                 Assert.Equal(1.05f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
                 GameManager.Instance.Dungeon.data.Entrance.OnEntered(Player);
-                TestGame.Seconds(0.1f);
+                CheckInterval();
                 Assert.Equal(1.2f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
 
                 TestGame.SetLoop(0);
                 Assert.Equal(1f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
             }
-            finally { End(); }
+            finally { End(settings); }
         }
 
         [Fact]
         public void ExtraEnemies_FirstWaveOnceAndEachReinforcement_NotInBossRoomsOrOfBlacklistedKinds()
         {
             // A new run, so no room of this layout counts as scaled already.
+            var settings = Settings();
             GameManager.Instance.DelayedQuickRestart(0.5f);
             TestGame.WaitForLoad();
             TestGame.SetLoop(1);
@@ -225,7 +258,7 @@ namespace LoopTheGungeon.Tests
                 Assert.Equal(3, boss.GetActiveEnemies(RoomHandler.ActiveEnemyType.All).Count);
                 Assert.Equal(3, other.GetActiveEnemies(RoomHandler.ActiveEnemyType.All).Count);
             }
-            finally { End(); }
+            finally { End(settings); }
         }
 
         [Theory]
@@ -233,25 +266,20 @@ namespace LoopTheGungeon.Tests
         [InlineData("Nah", 40f)]
         public void BreakDpsCap_SetsANewBossUncappedOnlyWhenOn(string setting, float expectedCap)
         {
-            Keep(1);
+            var settings = Keep(1, "Break DPS cap", setting);
             try
             {
-                Commit("Break DPS cap", setting);
                 var king = Spawn("bullet_king", Room(PrototypeDungeonRoom.RoomCategory.BOSS));
                 TestGame.Frames(1);
                 Assert.Equal(expectedCap, king.healthHaver.BossDpsCap);
             }
-            finally
-            {
-                Commit("Break DPS cap", "Nah");
-                End();
-            }
+            finally { End(settings); }
         }
 
         [Fact]
         public void Driver_PicksUpAChangeWithin0_1sOfRealTime_AndComesWithANewGameManager()
         {
-            Keep(1);
+            var settings = Keep(1);
             var old = GameManager.Instance;
             GameManager second = null;
             float timeScale = Time.timeScale;
@@ -265,7 +293,7 @@ namespace LoopTheGungeon.Tests
                 Time.timeScale = 0f;
                 Plugin.GlobalLoopOffset = 2;
                 Assert.Equal(21f, MaxHp(kin), 3);
-                TestGame.Seconds(0.1f);
+                CheckInterval();
                 Assert.Equal(25.2f, MaxHp(kin), 3);
                 Assert.Equal(2.8f, kin.MovementSpeed, 4);
 
@@ -276,7 +304,7 @@ namespace LoopTheGungeon.Tests
                 second.Dungeon = old.Dungeon;
                 TestGame.Frames(1);
                 Plugin.GlobalLoopOffset = 1;
-                TestGame.Seconds(0.1f);
+                CheckInterval();
                 Assert.Equal(21f, MaxHp(kin), 3);
                 Assert.Equal(2.4f, kin.MovementSpeed, 4);
             }
@@ -289,7 +317,7 @@ namespace LoopTheGungeon.Tests
                     Object.DestroyImmediate(second.gameObject);
                     old.Awake();
                 }
-                End();
+                End(settings);
             }
         }
     }
