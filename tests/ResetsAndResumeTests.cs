@@ -96,6 +96,10 @@ namespace LoopTheGungeon.Tests
             UnityEngine.Object.Destroy(Plugin.Instance);
             TestGame.Frames(1);
             Plugin.HarmonyInstance.UnpatchAll(Plugin.GUID);
+            // A new process loads the game's sprites afresh: the shrine collection loses what the
+            // plugin added to it (whose materials its OnDestroy has destroyed).
+            var shrineSprites = ((GameObject)ResourceCache.Acquire("ControllerButtonSprite")).GetComponent<tk2dBaseSprite>().Collection;
+            shrineSprites.spriteDefinitions = shrineSprites.spriteDefinitions.Where(d => !d.name.StartsWith("LOOP_", StringComparison.Ordinal)).ToArray();
             Chainloader.LoadPlugin<Plugin>(typeof(Plugin).Assembly.Location);
             TestGame.Frames(1);
             GM.ContinueMidGameSave();

@@ -47,8 +47,9 @@ namespace LoopTheGungeon.Tests
             }
             finally
             {
-                // Nothing chosen here is committed: every pending value goes back to its value.
-                foreach (var key in new[] { "Enemy Scaling Preset", "Boss Scaling Preset", "Health", "Attack Speed", "Movement Speed", "Projectile Speed", "Room Wave Enemies", "Boss Health", "Boss Attack Speed", "Boss Movement Speed", "Boss Projectile Speed" })
+                // Nothing chosen here is committed: every pending value goes back to its value (the
+                // preset boxes then show the preset those values match).
+                foreach (var key in new[] { "Health", "Attack Speed", "Movement Speed", "Projectile Speed", "Room Wave Enemies", "Boss Health", "Boss Attack Speed", "Boss Movement Speed", "Boss Projectile Speed" })
                     Menu.SetPendingValue(key, Menu.Value(key));
             }
         }

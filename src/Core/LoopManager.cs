@@ -491,9 +491,13 @@ namespace LoopTheGungeon.Core
                 int loops = Mathf.Max(0, Scaling.Loops);
 
                 // With no loops yet, floors generate untouched, and neither the loop-load flag nor
-                // the time-tube spam flag is released on this path.
+                // the time-tube spam flag is released on this path. A save-and-quit return at loop 0
+                // is cleared here, so it cannot be taken for the first loop's arrival.
                 if (loops <= 0)
+                {
+                    SaveAndQuitReturn = false;
                     return;
+                }
 
                 LoopTheGungeon.Util.SpawnCountScaler.ClearAllState();
                 LoopTheGungeon.Patches.NpcState.ClearAll();
