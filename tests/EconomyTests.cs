@@ -51,6 +51,7 @@ namespace LoopTheGungeon.Tests
 
         [Theory]
         [InlineData(2, 42)]
+        [InlineData(1, 36)]
         [InlineData(0, 30)]
         public void ShopPrices_CoinsScaleWithTheLoop(int loop, int expected)
         {
@@ -73,6 +74,11 @@ namespace LoopTheGungeon.Tests
             Assert.Equal(expected, custom.ModifiedPrice);
             custom.CurrencyType = CustomShopItemController.ShopCurrencyType.CUSTOM;
             Assert.Equal(30, custom.ModifiedPrice);
+
+            // Rounded up from the exact product: 25 coins times 1.2 is 30, not 31.
+            var exact = Place<ShopItemController>("ExactItem", room);
+            exact.Initialize(Place<PassiveItem>("Item", room), 25);
+            Assert.Equal(loop == 0 ? 25 : loop == 1 ? 30 : 35, exact.ModifiedPrice);
             TestGame.SetLoop(0);
         }
 

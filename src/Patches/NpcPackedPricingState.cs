@@ -184,7 +184,7 @@ namespace LoopTheGungeon.Patches
                 // Skip values that are already scaled; anchor the base only from a candidate raw offer value.
                 if (st.HasBase)
                 {
-                    int inferred = Mathf.Max(1, Mathf.CeilToInt(st.Base * mult));
+                    int inferred = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(st.Base * mult, 4)));
                     if (before == inferred) return;
                 }
 
@@ -199,7 +199,7 @@ namespace LoopTheGungeon.Patches
                 if (!st.HasBase) return;
 
                 // Example: base 24 at mult 1.1 gives 26.4, rounded up to 27. Never below 1.
-                int desired = Mathf.Max(1, Mathf.CeilToInt(st.Base * mult));
+                int desired = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(st.Base * mult, 4)));
 
                 if (before != desired)
                 {
@@ -393,7 +393,7 @@ namespace LoopTheGungeon.Patches
                 // Skip values that are already scaled; anchor the base only when this looks like a raw base value.
                 if (st.HasBase)
                 {
-                    int inferred = Mathf.Max(1, Mathf.CeilToInt(st.Base * mult));
+                    int inferred = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(st.Base * mult, 4)));
                     if (before == inferred) return;
                 }
 
@@ -408,7 +408,7 @@ namespace LoopTheGungeon.Patches
                 if (!st.HasBase) return;
 
                 // Example: base 49 at mult 1.1 gives 53.9, rounded up to 54.
-                int desired = Mathf.Max(1, Mathf.CeilToInt(st.Base * mult));
+                int desired = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(st.Base * mult, 4)));
 
                 if (before != desired)
                 {

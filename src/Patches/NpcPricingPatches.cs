@@ -355,7 +355,7 @@ namespace LoopTheGungeon.Patches
                 if (!st.HasBase) return;
 
                 // Example: base 19 at mult 1.1 gives 20.9, so 21.
-                int desired = Mathf.Max(1, Mathf.CeilToInt(st.Base * mult));
+                int desired = Mathf.Max(1, Mathf.CeilToInt((float)Math.Round(st.Base * mult, 4)));
 
                 if (before != desired)
                 {

@@ -58,7 +58,7 @@ namespace LoopTheGungeon.Patches
             float mult = 1f + (perLoop * loops);
             if (mult <= 1.0f) return raw;
 
-            int after = Mathf.Max(0, Mathf.CeilToInt(raw * mult));
+            int after = Mathf.Max(0, Mathf.CeilToInt((float)Math.Round(raw * mult, 4)));
             if (Scaling.DebugSpam && after != raw)
             {
                 ETGModConsole.Log($"<color=#48ff00>[LOOP]</color> <color=#FFFFFF>Sell price scaled: {raw} -> {after} (x{mult:0.###}, Loop {loops})</color>");

@@ -36,7 +36,7 @@ namespace LoopTheGungeon.Patches
 
             int before = __result;
             // Max(1, ...) keeps any scaled price at least 1.
-            __result = Mathf.Max(1, Mathf.CeilToInt(before * mult));
+            __result = Mathf.Max(1, Mathf.CeilToInt((float)System.Math.Round(before * mult, 4)));
 
             if (Scaling.DebugSpam && before != __result)
             {
@@ -98,7 +98,7 @@ namespace LoopTheGungeon.Patches
             if (mult <= 1.0f) return;
 
             int before = __result;
-            __result = Mathf.Max(1, Mathf.CeilToInt(before * mult));
+            __result = Mathf.Max(1, Mathf.CeilToInt((float)System.Math.Round(before * mult, 4)));
 
             if (Scaling.DebugSpam && before != __result)
                 LogOncePerItem(__instance, before, __result, loops, $"<color=#48ff00>[LOOP]</color> <color=#FFFFFF>Custom shop price scaled: {before} -> {__result} (x{mult:0.###}, Loop {loops})</color>");
