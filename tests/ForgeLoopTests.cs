@@ -21,24 +21,6 @@ namespace LoopTheGungeon.Tests
         internal static float TimePlayed => GameStatsManager.Instance.GetSessionStatValue(TrackedStats.TIME_PLAYED);
         static bool Landed => GameManager.Instance.CurrentFloor == 1 && !GameManager.Instance.IsLoadingLevel;
 
-        /// <summary>Runs body with the settings changed through the settings menu, and puts them back after.</summary>
-        internal static void WithSettings(Action body, params (string key, string value)[] settings)
-        {
-            var menu = GunfigManager.gunfig;
-            var old = settings.Select(s => (s.key, menu.Value(s.key))).ToArray();
-            try
-            {
-                foreach (var (k, v) in settings) menu.SetPendingValue(k, v);
-                menu.CommitPendingValues();
-                body();
-            }
-            finally
-            {
-                foreach (var (k, v) in old) menu.SetPendingValue(k, v);
-                menu.CommitPendingValues();
-            }
-        }
-
         /// <summary>Loop 0, a fresh player of the given kind, then a new Forge floor.</summary>
         static void EnterForge(PlayableCharacters who = PlayableCharacters.Pilot, bool masterRound = false)
         {
@@ -88,7 +70,7 @@ namespace LoopTheGungeon.Tests
 
         static void PayFreeAndJumpIn(Action eachFrame = null)
         {
-            WithSettings(() =>
+            TestGame.WithSettings(() =>
             {
                 EnterForge();
                 Talk(0);
@@ -129,7 +111,7 @@ namespace LoopTheGungeon.Tests
         {
             try
             {
-                WithSettings(() => TalkToTheButton(fee, who, armor, holdsRound, answer, bark, arms), (GunfigManager.FEE, fee));
+                TestGame.WithSettings(() => TalkToTheButton(fee, who, armor, holdsRound, answer, bark, arms), (GunfigManager.FEE, fee));
             }
             finally
             {
@@ -158,7 +140,7 @@ namespace LoopTheGungeon.Tests
         [Fact]
         public void J8_PayingAndJumpingIn_LoopsBackToTheKeep()
         {
-            WithSettings(() =>
+            TestGame.WithSettings(() =>
             {
                 EnterForge(masterRound: true);
                 P.carriedConsumables.Currency = 50;

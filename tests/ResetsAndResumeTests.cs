@@ -128,7 +128,7 @@ namespace LoopTheGungeon.Tests
         [Fact]
         public void ResumeAtLoopZero_LeavesTheNextLoopsWorking()
         {
-            ForgeLoopTests.WithSettings(() =>
+            TestGame.WithSettings(() =>
             {
                 TestGame.SetLoop(0);
                 TestGame.LoadFloor(5);

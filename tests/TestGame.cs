@@ -87,6 +87,24 @@ namespace LoopTheGungeon.Tests
             WaitForLoad();
         }
 
+        /// <summary>Runs body with the settings changed through the settings menu, and puts them back after.</summary>
+        public static void WithSettings(Action body, params (string key, string value)[] settings)
+        {
+            var menu = GunfigManager.gunfig;
+            var old = settings.Select(s => (s.key, menu.Value(s.key))).ToArray();
+            try
+            {
+                foreach (var (k, v) in settings) menu.SetPendingValue(k, v);
+                menu.CommitPendingValues();
+                body();
+            }
+            finally
+            {
+                foreach (var (k, v) in old) menu.SetPendingValue(k, v);
+                menu.CommitPendingValues();
+            }
+        }
+
         /// <summary>Sets the loop through the console, as a player would (loop 0 clears the run).</summary>
         public static void SetLoop(int n) => Command("loop " + n);
     }
