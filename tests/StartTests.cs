@@ -11,14 +11,15 @@ namespace LoopTheGungeon.Tests
         [Fact]
         public void Start_AppliesEveryPatchAndBuildsTheMod()
         {
-            string output = TestGame.AllOutput();
+            string output = TestGame.StartOutput;
             Assert.Contains("Harmony patching OK.", output);
             Assert.DoesNotContain("FAIL", output);
             Assert.DoesNotContain("failed", output);
-            Assert.NotNull(Core.Scaling.Loops.ToString());
             Assert.Contains("Loop The Gungeon started LOoOoping!", output);
+            Assert.NotNull(GunfigManager.gunfig);
             Assert.True(ETGModConsole.CommandDescriptions.ContainsKey("loop_status"));
             Assert.True(Content.MasterRoundHell.MasterRoundHellID > 0);
+            Assert.Contains(GameManager.Instance.GetComponents<UnityEngine.MonoBehaviour>(), c => c.GetType().Name == "ScalingRefreshDriver");
         }
 
         [Fact]
@@ -89,6 +90,9 @@ namespace LoopTheGungeon.Tests
             string status = TestGame.Command("loop_status");
             Assert.Contains("[LOOP STATUS]", status);
             Assert.Contains("Loop 2", status);
+            Assert.Contains("[BOSSES]", status);
+            Assert.Contains("[MASTERIES]", status);
+            Assert.Contains("[BOSS KILLS]", status);
             Assert.Contains("[RUN TIME]", status);
 
             Assert.Contains("[LOOP DEV] Loop reset (was Loop 2).", TestGame.Command("loop 0"));

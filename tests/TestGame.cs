@@ -22,6 +22,8 @@ namespace LoopTheGungeon.Tests
         static readonly StringBuilder _output = new StringBuilder();
 
         public static string ResourcesDirectory { get; private set; }
+        /// <summary>What the start printed, up to the Breach loaded.</summary>
+        public static string StartOutput { get; private set; }
         public static string ConfigDirectory { get; private set; }
         /// <summary>The primary player (the game makes a new one on Continue).</summary>
         public static PlayerController Player => GameManager.Instance.PrimaryPlayer;
@@ -47,6 +49,7 @@ namespace LoopTheGungeon.Tests
                 ResourcesDirectory = Path.Combine(root, "Resources");
                 ConfigDirectory = Path.Combine(root, "config");
                 Host.Start(ResourcesDirectory, ConfigDirectory);
+                StartOutput = AllOutput();
                 Host.CreatePlayer();
             }
         }
