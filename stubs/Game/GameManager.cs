@@ -15,8 +15,6 @@ public class GameManager : BraveBehaviour
 {
     public enum GameType { SINGLE_PLAYER, COOP_2_PLAYER }
 
-    public enum LevelOverrideState { NONE, FOYER, TUTORIAL, CHARACTER_PAST, RESOURCEFUL_RAT, END_TIMES }
-
     /// <summary>Floor index to scene and tileset; index 0 is the Breach.</summary>
     public static readonly (string scene, GlobalDungeonData.ValidTilesets tileset, string name)[] Floors =
     {

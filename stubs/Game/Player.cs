@@ -187,8 +187,6 @@ public class PlayerStats : MonoBehaviour
     float m_magnificence;
     float m_floorMagnificence;
 
-    public float Magnificence => m_magnificence;
-
     public float GetStatValue(StatType stat) => _values.TryGetValue(stat, out var v) ? v : Base.TryGetValue(stat, out var b) ? b : 0f;
 
     /// <summary>Recomputes each stat from its base, the items' modifiers and the player's ownerless modifiers.</summary>

@@ -51,8 +51,6 @@ public class TalkModule
     public List<TalkResult> moduleResultActions;
 }
 
-public class dfSpriteHolder { }
-
 public class PlayerConversationBar
 {
     public dfSprite portraitSprite;

@@ -168,7 +168,6 @@ namespace UnityEngine
         static readonly Dictionary<string, float> Globals = new Dictionary<string, float>();
         public static Shader Find(string name) => new Shader { name = name };
         public static void SetGlobalFloat(string name, float value) => Globals[name] = value;
-        public static float GetGlobalFloat(string name) => Globals.TryGetValue(name, out var v) ? v : 0f;
     }
 
     public class Material : Object
@@ -208,7 +207,6 @@ namespace UnityEngine
         public static Camera main { get; set; }
         public float orthographicSize { get; set; } = 8.4375f;
         public Vector3 ScreenToWorldPoint(Vector3 position) => new Vector3(position.x / 16f, position.y / 16f, position.z);
-        public Vector3 WorldToScreenPoint(Vector3 position) => new Vector3(position.x * 16f, position.y * 16f, position.z);
         public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / 480f, position.y / 270f, position.z);
     }
 

@@ -234,8 +234,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public void Translate(Vector3 delta) => position += delta;
     }
 
     public class Behaviour : Component
@@ -266,19 +264,7 @@ namespace UnityEngine
         {
             foreach (var c in coroutines.ToList()) Simulation.StopCoroutine(this, c);
         }
-        public void Invoke(string methodName, float time)
-        {
-            StartCoroutine(InvokeLater(methodName, time));
-        }
-        IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Simulation.Send(this, methodName, null);
-        }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
-    }
+    public class ScriptableObject : Object { }
 }
