@@ -37,11 +37,12 @@ namespace LoopTheGungeon.Tests
             TestGame.LoadFloor(5);
         }
 
-        static void WalkTo(Vector2 pos)
+        static void WalkTo(Vector2 pos, PlayerController who = null)
         {
-            P.transform.position = pos.ToVector3ZUp();
+            who = who ?? P;
+            who.transform.position = pos.ToVector3ZUp();
             var room = pos.GetAbsoluteRoom();
-            if (room != null && room != P.CurrentRoom) room.OnEntered(P);
+            if (room != null && room != who.CurrentRoom) room.OnEntered(who);
         }
 
         /// <summary>Walks up to the button, presses interact and picks the answer; returns the options shown.</summary>
@@ -57,13 +58,14 @@ namespace LoopTheGungeon.Tests
             return options;
         }
 
-        /// <summary>The player steps into the armed rift; frames run until the Keep has loaded.</summary>
-        internal static void JumpIn(Action eachFrame = null)
+        /// <summary>The player (or the given one) steps into the armed rift; frames run until the Keep has loaded.</summary>
+        internal static void JumpIn(Action eachFrame = null, PlayerController who = null)
         {
             var rift = Button.Rift;
             Assert.True(rift.Armed);
-            WalkTo(rift.transform.position.XY());
-            rift.specRigidbody.RaiseTriggerCollision(P.specRigidbody);
+            who = who ?? P;
+            WalkTo(rift.transform.position.XY(), who);
+            rift.specRigidbody.RaiseTriggerCollision(who.specRigidbody);
             for (int i = 0; i < 60 * 30 && !Landed; i++) { TestGame.Frames(1); eachFrame?.Invoke(); }
             Assert.True(Landed, "the Keep did not load");
         }
@@ -166,6 +168,37 @@ namespace LoopTheGungeon.Tests
                 Assert.False(P.IsInputOverridden);
                 P.MoveInput = Vector2.zero;
             }, (GunfigManager.FEE, "1 Master Round"), (GunfigManager.TAX, "Yeah"));
+        }
+
+        [Fact]
+        public void J8_Coop_TheRoundTheOtherPlayerHolds_IsThePayment_AndWhoeverJumpsInLandsWithoutPitImmunity()
+        {
+            var gm = GameManager.Instance;
+            var second = gm.CreatePlayer();
+            second.IsPrimaryPlayer = false;
+            second.PlayerIDX = 1;
+            gm.CurrentGameType = GameManager.GameType.COOP_2_PLAYER;
+            try
+            {
+                TestGame.WithSettings(() =>
+                {
+                    EnterForge();
+                    second.AcquirePassiveItemPrefabDirectly((PassiveItem)PickupObjectDatabase.GetById(469));
+                    Assert.Equal("Sure! <Give " + LoopButtonDialogue.MasterRoundSprite(1) + ">", Talk(0)[0]);
+                    Assert.False(second.HasPassiveItem(469));
+                    JumpIn(who: second);
+                    TestGame.Seconds(1f);
+                    Assert.False(second.ImmuneToPits.Value);
+                    Assert.False(P.ImmuneToPits.Value);
+                }, (GunfigManager.FEE, "1 Master Round"));
+            }
+            finally
+            {
+                gm.Players.Remove(second);
+                UnityEngine.Object.Destroy(second.gameObject);
+                gm.CurrentGameType = GameManager.GameType.SINGLE_PLAYER;
+                TestGame.Frames(1);
+            }
         }
 
         [Fact]

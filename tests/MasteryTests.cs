@@ -140,6 +140,28 @@ namespace LoopTheGungeon.Tests
             }
         }
 
+        [Fact]
+        public void Shrine_ChestOfAMilestoneWithNoOpenSlot_ComesAtTheNextOffer()
+        {
+            var shrine = ShrineOfNewRun();
+            var marker = P.gameObject.GetOrAddComponent<ShrineCreditSpendMarker>();
+            marker.TotalCreditsSpent = 4;
+            var data = GameManager.Instance.Dungeon.data;
+            var slots = new[] { new IntVector2(6, 10), new IntVector2(9, 10) }.Select(o => data[shrine.ParentRoom.area.basePosition + o]).ToArray();
+            foreach (var cell in slots) cell.isOccupied = true;
+            var chests = Object.FindObjectsOfType<Chest>();
+            Give(469);
+            Talk(shrine, 0, 0, 0); // prove, offer the Keep's round, the title
+            Assert.True(RunSummary.HasMasteryTitleReached(5));
+            Assert.Empty(Object.FindObjectsOfType<Chest>().Except(chests));
+
+            foreach (var cell in slots) cell.isOccupied = false;
+            Give(470);
+            Talk(shrine, 0, 0); // prove, offer the Hollow's round: no new title
+            Assert.Equal(6, marker.TotalCreditsSpent);
+            Assert.Single(Object.FindObjectsOfType<Chest>().Except(chests));
+        }
+
         /// <summary>Offers the Hell round at a new run's shrine: one rage stack.</summary>
         internal static void OfferHellRound()
         {
@@ -190,6 +212,13 @@ namespace LoopTheGungeon.Tests
             var rm = GameManager.Instance.RewardManager;
             Assert.DoesNotContain(rm.ItemsLootTable.defaultItemDrops.elements.Concat(rm.GunsLootTable.defaultItemDrops.elements), e => e.pickupId == id);
             Assert.All(GameManager.Instance.SynergyManager.synergies, s => Assert.Contains(id, s.OptionalItemIDs));
+            // A second registration (as a plugin started again makes) keeps the synergy's other items.
+            var bulletTime = GameManager.Instance.SynergyManager.synergies.First(s => s.bonusSynergies.Contains(CustomSynergyType.BULLET_TIME));
+            bulletTime.OptionalItemIDs.Add(469);
+            Synergy.AddItemToSynergy(CustomSynergyType.BULLET_TIME, id);
+            Assert.Contains(469, bulletTime.OptionalItemIDs);
+            Assert.Contains(id, bulletTime.OptionalItemIDs);
+            bulletTime.OptionalItemIDs.Remove(469);
 
             var sellCreep = new GameObject("SellCellController").AddComponent<SellCellController>();
             var sold = Object.Instantiate(hell.gameObject).GetComponent<PickupObject>();
@@ -261,6 +290,26 @@ namespace LoopTheGungeon.Tests
             TestGame.WaitForLoad();
             Assert.Equal(2, Plugin.GlobalLoopOffset);
             Assert.Equal(GlobalDungeonData.ValidTilesets.CASTLEGEON, GameManager.Instance.Dungeon.tileIndices.tilesetId);
+            Assert.Equal("Loop 2!", GameUIRoot.Instance.LevelNameShown);
+        }
+
+        [Fact]
+        public void Lich_ClockhairReleasedOnTheLich_StaysUp_SoThePlayerCanStillLoop()
+        {
+            KillTheLich(false);
+            var lich = Object.FindObjectOfType<InfinilichDeathController>();
+            Vector2 aim = Object.FindObjectsOfType<ClockhairController>().Last().transform.position.XY(); // the one the Lich brought in
+            var playerAt = P.transform.position;
+            P.transform.position = playerAt + new Vector3(5f, 0f, 0f);
+            lich.transform.position = (aim + new Vector2(-0.375f, 1.5f)).ToVector3ZUp();
+            Charge(2f);
+            Assert.False(LoopManager.PendingLichRewards);
+
+            P.transform.position = playerAt;
+            Charge(2f);
+            Assert.True(LoopManager.PendingLichRewards);
+            TestGame.Seconds(1f);
+            TestGame.WaitForLoad();
             Assert.Equal("Loop 2!", GameUIRoot.Instance.LevelNameShown);
         }
 

@@ -143,9 +143,10 @@ namespace LoopTheGungeon.Content
 
             try
             {
-                // Robot loses one armor with the round but never drops below 1. 3 becomes 2, and 2
-                // becomes 1.
-                player.RemovePassiveItem(masterRoundId);
+                // The round leaves whoever holds it (the payer first, else the co-op partner). Robot
+                // loses one armor with it but never drops below 1. 3 becomes 2, and 2 becomes 1.
+                PlayerController holder = player.HasPickupID(masterRoundId) ? player : System.Array.Find(GameManager.Instance.AllPlayers, p => p && p.HasPickupID(masterRoundId));
+                holder.RemovePassiveItem(masterRoundId);
                 if (player.characterIdentity == PlayableCharacters.Robot)
                 {
                     float currentArmor = player.healthHaver.Armor;

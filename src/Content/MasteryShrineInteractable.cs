@@ -1550,7 +1550,20 @@ namespace LoopTheGungeon.Content
 
             int pid = p.PlayerIDX;
             List<PendingMilestonePresentation> q;
-            if (!_pendingMilestones.TryGetValue(pid, out q))
+            bool queued = _pendingMilestones.TryGetValue(pid, out q);
+
+            // A milestone already shown whose chest found no open slot is granted again here,
+            // before the new titles; its bit is still unset.
+            var shown = p.gameObject.GetOrAddComponent<ShrineCreditSpendMarker>();
+            int retryUpTo = queued && q.Count > 0 ? q[0].Milestone - 5 : shown.LastTitleMilestoneShown;
+            for (int ms = 5; ms <= retryUpTo; ms += 5)
+            {
+                if (!IsSupportedMilestone(ms)) continue;
+                try { TryGrantSpendTierReward(p, shown, ms); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+
+            if (!queued)
                 yield break;
 
             // The queue is removed before the loop so a re-entrant call cannot present the same
@@ -1667,8 +1680,8 @@ namespace LoopTheGungeon.Content
             try
             {
                 // Read only when the badges are first built, so a later change does not swap the
-                // sixth badge's texture.
-                return RunSummary.HasMasteryTitleReached(30);
+                // sixth badge's texture. Tier 25 is the legend title, as for the shrine art.
+                return RunSummary.HasMasteryTitleReached(25);
             }
             catch
             {

@@ -21,9 +21,9 @@ namespace LoopTheGungeon.Content
                     // Ids with no entry in the pickup database are skipped.
                     if (PickupObjectDatabase.GetById(id) != null)
                     {
-                        if (entry.OptionalItemIDs != null && !entry.OptionalItemIDs.Contains(id))
+                        if (entry.OptionalItemIDs != null)
                         {
-                            entry.OptionalItemIDs.Add(id);
+                            if (!entry.OptionalItemIDs.Contains(id)) entry.OptionalItemIDs.Add(id);
                         }
                         else
                         {

@@ -418,9 +418,10 @@ namespace LoopTheGungeon.Core
             }
             catch { }
 
-            // Releases the pit-immunity override under the "LoopTheGungeon" key; the key must
-            // match the one used when it was set.
-            localPlayer.ImmuneToPits.SetOverride("LoopTheGungeon", false);
+            // Releases the pit-immunity override under the "LoopTheGungeon" key on every player,
+            // since the one who entered the rift may be the co-op partner; the key must match the
+            // one used when it was set.
+            foreach (var pl in gm.AllPlayers) if (pl) pl.ImmuneToPits.SetOverride("LoopTheGungeon", false);
 
             // Post-landing suppression is armed before the freeze latch clears, so
             // ShouldSuppressRunSummaryTime never sees a gap with both false.

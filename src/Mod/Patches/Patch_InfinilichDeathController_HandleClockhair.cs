@@ -248,9 +248,9 @@ namespace Mod.Patches
                     UpdateCameraDuringLichClockhair(cam, fixedLichAnchorPos);
                     UpdateEyes(self, controller.transform.position.XY(), isInputPressed);
 
-                    // Fires only when the button is released over a target, after more than 3 s of
-                    // charge, while not paused.
-                    if ((input.ActiveActions.ShootAction.WasReleased || input.ActiveActions.InteractAction.WasReleased) && isInDanger && timeChargingThisFrame > chargeDuration && !GameManager.Instance.IsPaused)
+                    // Fires only when the button is released over a player, after more than 3 s of
+                    // charge, while not paused; the Lich still draws the charge but is no shot.
+                    if ((input.ActiveActions.ShootAction.WasReleased || input.ActiveActions.InteractAction.WasReleased) && hasTargetedPlayer && timeChargingThisFrame > chargeDuration && !GameManager.Instance.IsPaused)
                     {
                         break;
                     }
