@@ -150,6 +150,11 @@ namespace LoopTheGungeon.Tests
                 Assert.Equal(2f, king.MovementSpeed, 4);
                 Assert.Equal(1.05f, king.behaviorSpeculator.CooldownScale, 4);
 
+                // The game puts a timing back to its base: the next check scales it again.
+                kin.behaviorSpeculator.CooldownScale = 1f;
+                CheckInterval();
+                Assert.Equal(1.2f, kin.behaviorSpeculator.CooldownScale, 4);
+
                 // Shooting timers run 1.2 times as fast: 0.5 s takes 0.6 s off.
                 shoot.ReloadTimer = shoot.NextShotTimer = 1f;
                 TestGame.Seconds(0.5f);
@@ -183,6 +188,10 @@ namespace LoopTheGungeon.Tests
             var settings = Keep(1);
             try
             {
+                Assert.Equal(1.2f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
+                // The game puts the bullet speed back to its base: the next check scales it again.
+                Projectile.BaseEnemyBulletSpeedMultiplier = 1f;
+                CheckInterval();
                 Assert.Equal(1.2f, Projectile.BaseEnemyBulletSpeedMultiplier, 4);
 
                 var room = Room(PrototypeDungeonRoom.RoomCategory.NORMAL);

@@ -101,6 +101,14 @@ namespace LoopTheGungeon.Tests
             var template = col.spriteDefinitions.First(d => d.name == "button_hell_talk_001");
             Assert.NotSame(template.materialInst.mainTexture, def.materialInst.mainTexture);
             Assert.Equal(template.materialInst.mainTexture.width, def.materialInst.mainTexture.width);
+            // An image goes into its region as it is drawn, not turned on its side.
+            Color32 red = new Color32(255, 0, 0, 255), blue = new Color32(0, 0, 255, 255);
+            var image = new Texture2D(2, 1);
+            image.SetPixels32(new[] { red, blue });
+            var region = new Texture2D(4, 2);
+            typeof(ButtonSpritesOverride).GetMethod("BlitScaled", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { image, region, 0, 0, 4, 2 });
+            Assert.Equal(new[] { red, red, blue, blue, red, red, blue, blue }, region.GetPixels32());
 
             Assert.False(ButtonSpritesOverride.ApplyLoopButtonAnimator(anim));
             button.OnEnteredRange(TestGame.Player);
@@ -136,6 +144,13 @@ namespace LoopTheGungeon.Tests
 
                 Assert.True(ShrineSpritesOverride.Apply(shrine.gameObject, true));
                 Assert.Equal("LOOP_STATUE_SPENT", Shown(statue));
+                Assert.Same(ModTextures.MasteryShrine.StatueSpentTex, statue.renderer.sharedMaterial.mainTexture);
+                // After the caches are dropped with their materials (as the plugin's teardown does),
+                // the art applied again draws with a live material.
+                ShrineSpritesOverride.ClearRuntimeCaches(destroyUnityObjects: true);
+                TestGame.Frames(1);
+                Assert.True(ShrineSpritesOverride.Apply(shrine.gameObject, true));
+                Assert.True(statue.renderer.sharedMaterial);
                 Assert.Same(ModTextures.MasteryShrine.StatueSpentTex, statue.renderer.sharedMaterial.mainTexture);
 
                 // A player with a master round comes near: the shrine is usable again, and the

@@ -55,8 +55,8 @@ namespace LoopTheGungeon.Util
         }
 
         /// <summary>
-        /// Returns cur unchanged when the computed value already equals the last write, so callers
-        /// skip a redundant set.
+        /// Returns cur unchanged when the computed value already equals the current value, so
+        /// callers skip a redundant set.
         /// </summary>
         private static float ApplyToValue(float current, float speedMult, float prevMult, ref float lastWritten)
         {
@@ -64,7 +64,7 @@ namespace LoopTheGungeon.Util
             float extBase = Sanitize(GetExternalBase(cur, lastWritten, prevMult), cur);
             float next = Sanitize(extBase * speedMult, cur);
 
-            if (float.IsNaN(lastWritten) || !NearlyEqual(lastWritten, next))
+            if (float.IsNaN(lastWritten) || !NearlyEqual(cur, next))
             {
                 lastWritten = next;
                 return next;

@@ -118,9 +118,9 @@ namespace LoopTheGungeon.Util
         private static void ApplyRaw(float value)
         {
             value = Sanitize(value, 1f);
-            // Skips writing a value equal to the last write. _lastWritten changes only when the
-            // setter does not throw.
-            if (!float.IsNaN(_lastWritten) && NearlyEqual(_lastWritten, value)) return;
+            // Skips writing a value equal to the last write while the shared value still holds it.
+            // _lastWritten changes only when the setter does not throw.
+            if (!float.IsNaN(_lastWritten) && NearlyEqual(_lastWritten, value) && NearlyEqual(Projectile.BaseEnemyBulletSpeedMultiplier, value)) return;
 
             try
             {

@@ -763,8 +763,8 @@ namespace LoopTheGungeon.Visuals
             {
                 for (int ox = 0; ox < dstW; ox++)
                 {
-                    int sx = (oy * sw) / dstH;
-                    int sy = (ox * sh) / dstW;
+                    int sx = (ox * sw) / dstW;
+                    int sy = (oy * sh) / dstH;
 
                     if (sx < 0) sx = 0; else if (sx >= sw) sx = sw - 1;
                     if (sy < 0) sy = 0; else if (sy >= sh) sy = sh - 1;

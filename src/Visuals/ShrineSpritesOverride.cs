@@ -208,7 +208,8 @@ namespace LoopTheGungeon.Visuals
                 var defs = collection.spriteDefinitions;
                 if (defs == null || defs.Length == 0) return -1;
                 // Looking up the name first means a call after eviction or ClearIds reuses the
-                // earlier definition instead of appending a duplicate.
+                // earlier definition instead of appending a duplicate; one whose material was
+                // destroyed with the caches gets a new one from its shared material.
                 try
                 {
                     var existing = collection.spriteDefinitions;
@@ -219,6 +220,8 @@ namespace LoopTheGungeon.Visuals
                             var d = existing[i];
                             if (d != null && string.Equals(d.name, name, StringComparison.Ordinal))
                             {
+                                if (!d.materialInst)
+                                    d.materialInst = GetOrCreateMaterial(d.material, tex);
                                 _createdIds.Set(new CreatedKey(collection, name), i);
                                 return i;
                             }
