@@ -38,6 +38,9 @@ public static class HellRage
 
         private void OnDestroy()
         {
+            // The coroutines run on the owner, so they are stopped there before the cleanup.
+            if (_owner != null && _rageCo != null) _owner.StopCoroutine(_rageCo);
+            if (_owner != null && _activationCo != null) _owner.StopCoroutine(_activationCo);
             CleanupBuff(_owner);
             CleanupSubscriptions();
         }

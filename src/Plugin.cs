@@ -190,6 +190,7 @@ namespace LoopTheGungeon
                     SceneManager.sceneLoaded -= _sceneHandler.OnSceneLoaded;
 
                 DungeonHooks.OnPostDungeonGeneration -= LoopManager.OnPostDungeonGeneration;
+                DungeonHooks.OnPostDungeonGeneration -= ForgeHandler.OnPostDungeonGeneration;
                 DungeonHooks.OnPostDungeonGeneration -= MasteryShrine.OnPostDungeonGeneration;
             }
 

@@ -177,7 +177,7 @@ namespace LoopTheGungeon.Console
 			// Print the live stats snapshot, if one is available.
 			try
 			{
-				// An empty snapshot or an exception leaves the command with no further output.
+				// An empty snapshot or an exception falls through to the scaling rows alone.
 				var snapshot = RunSummary.GetSnapshot(loopCount);
 				if (!string.IsNullOrEmpty(snapshot))
 				{
@@ -186,6 +186,7 @@ namespace LoopTheGungeon.Console
 				}
 			}
 			catch { }
+			PrintLoopScalingSummary("LOOP STATUS");
         }
 
 		// ---------------------------------------------------------

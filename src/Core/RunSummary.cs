@@ -1295,6 +1295,9 @@ namespace LoopTheGungeon.Core
             // Either twin recorded under its own name folds into the pair group.
             if (lower.Equals("shades", StringComparison.OrdinalIgnoreCase) || lower.Equals("smiley", StringComparison.OrdinalIgnoreCase))
                 return "Trigger Twins";
+            // The Glitched Lich's internal key, as a snapshot keeps it, names its group.
+            if (lower.Equals("glitched_lich", StringComparison.OrdinalIgnoreCase))
+                return "Glitched Lich";
 
             if (!string.IsNullOrEmpty(raw)) return raw;
             return "Boss";

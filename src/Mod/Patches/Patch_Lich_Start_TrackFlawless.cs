@@ -24,16 +24,20 @@ namespace Mod.Patches
                     var p = gm.AllPlayers[i];
                     if (!p || p.healthHaver == null) continue;
 
-                    // The damage arguments are ignored; any damage event counts.
-                    p.healthHaver.OnDamaged += (_, __, ___1, ___2, ___3) =>
-                    {
-                        try
-                        {
-                            LoopManager.LastLichWasFlawless = false;
-                        }
-                        catch { }
-                    };
+                    // The handler is removed before it is added, so fights across loops or retries
+                    // never stack it. The damage arguments are ignored; any damage event counts.
+                    p.healthHaver.OnDamaged -= OnPlayerDamaged;
+                    p.healthHaver.OnDamaged += OnPlayerDamaged;
                 }
+            }
+            catch { }
+        }
+
+        private static void OnPlayerDamaged(float resultValue, float maxValue, CoreDamageTypes damageTypes, DamageCategory damageCategory, Vector2 damageDirection)
+        {
+            try
+            {
+                LoopManager.LastLichWasFlawless = false;
             }
             catch { }
         }
