@@ -99,6 +99,15 @@ namespace LoopTheGungeon.Tests
             typeof(Alexandria.DungeonAPI.DungeonHooks).GetMethod("GenerationFinished", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
             Assert.Single(room.hierarchyParent.GetComponentsInChildren<LoopButtonYesNoInteractable>(true));
             Assert.Single(room.interactableObjects.OfType<LoopButtonYesNoInteractable>());
+
+            // A master round lying in another room of the floor is not one dropped in the button's.
+            var round = UnityEngine.Object.Instantiate(PickupObjectDatabase.GetById(469).gameObject);
+            round.SetActive(true);
+            round.transform.position = GameManager.Instance.Dungeon.data.rooms.First(r => r != room).area.Center.ToVector3ZUp();
+            Assert.False(ForgeLoopPayment.IsMasterRoundDroppedInRoom(1, room));
+            round.transform.position = room.area.Center.ToVector3ZUp();
+            Assert.True(ForgeLoopPayment.IsMasterRoundDroppedInRoom(1, room));
+            UnityEngine.Object.Destroy(round);
         }
 
         [Theory]

@@ -29,9 +29,10 @@ namespace LoopTheGungeon.Content
                     PickupObject pickup = allPickups[i];
                     if (!pickup) { continue; }
 
+                    // A pickup lying in another room of the level does not count.
                     if (GameManager.Instance?.Dungeon != null)
                     {
-                        GameManager.Instance.Dungeon.GetRoomFromPosition(pickup.transform.position.IntXY(VectorConversions.Round));
+                        if (GameManager.Instance.Dungeon.GetRoomFromPosition(pickup.transform.position.IntXY(VectorConversions.Round)) != room) { continue; }
                     }
 
                     if (pickup.PickupObjectId == masterRoundId) { return true; }
