@@ -73,7 +73,7 @@ namespace LoopTheGungeon.Content
                 ms.SetUnspentState();
                 room.RegisterInteractable(ms);
                 
-                // --- Shrine UI icons ---
+                // Shrine UI icons
                 try { ShrineSpritesOverride.TryInstallUiIcons(); } catch { }
 
                 
@@ -189,7 +189,7 @@ namespace LoopTheGungeon.Content
 
                 IntVector2 center = shrineWorldPos.ToIntVector2();
 
-                // Normal-tier pedestals (match your current “rainbow-blocked” behavior)
+                // Normal-tier pedestals (skipped in rainbow runs)
                 bool spawnedAny = false;
 
                 var takenIds = new HashSet<int>();

@@ -152,25 +152,25 @@ namespace LoopTheGungeon.Content
         private sealed class ShrineCoolnessMarker : MonoBehaviour
         {
             public float Stacks;
-            public StatModifier LoopTheGungeon;
+            public StatModifier Modifier;
             public void EnsureApplied(PlayerController p)
             {
                 if (!p) return;
                 // The first call registers the modifier and later calls only update its amount.
                 // Neither takes effect until Recalc runs.
-                if (LoopTheGungeon == null)
+                if (Modifier == null)
                 {
-                    LoopTheGungeon = new StatModifier
+                    Modifier = new StatModifier
                     {
                         statToBoost = PlayerStats.StatType.Coolness,
                         amount = Stacks,
                         modifyType = StatModifier.ModifyMethod.ADDITIVE
                     };
-                    p.ownerlessStatModifiers.Add(LoopTheGungeon);
+                    p.ownerlessStatModifiers.Add(Modifier);
                 }
                 else
                 {
-                    LoopTheGungeon.amount = Stacks;
+                    Modifier.amount = Stacks;
                 }
             }
 
@@ -191,24 +191,24 @@ namespace LoopTheGungeon.Content
         private sealed class ShrineCurseMarker : MonoBehaviour
         {
             public float Stacks;
-            public StatModifier LoopTheGungeon;
+            public StatModifier Modifier;
 
             public void EnsureApplied(PlayerController p)
             {
                 if (!p) return;
-                if (LoopTheGungeon == null)
+                if (Modifier == null)
                 {
-                    LoopTheGungeon = new StatModifier
+                    Modifier = new StatModifier
                     {
                         statToBoost = PlayerStats.StatType.Curse,
                         amount = Stacks,
                         modifyType = StatModifier.ModifyMethod.ADDITIVE
                     };
-                    p.ownerlessStatModifiers.Add(LoopTheGungeon);
+                    p.ownerlessStatModifiers.Add(Modifier);
                 }
                 else
                 {
-                    LoopTheGungeon.amount = Stacks;
+                    Modifier.amount = Stacks;
                 }
             }
 
@@ -290,9 +290,9 @@ namespace LoopTheGungeon.Content
             // and the lookup runs again on the next call.
             if (_cachedHealVFX == null)
             {
-                var shot = PickupObjectDatabase.GetById(85) as HealthPickup;
-                if (shot != null)
-                    _cachedHealVFX = shot.healVFX;
+                var heartPickup = PickupObjectDatabase.GetById(85) as HealthPickup;
+                if (heartPickup != null)
+                    _cachedHealVFX = heartPickup.healVFX;
             }
             return _cachedHealVFX;
         }
@@ -301,9 +301,9 @@ namespace LoopTheGungeon.Content
         {
             if (_cachedArmorVFX == null)
             {
-                var dust = PickupObjectDatabase.GetById(120) as HealthPickup;
-                if (dust != null)
-                    _cachedArmorVFX = dust.armorVFX;
+                var armorPickup = PickupObjectDatabase.GetById(120) as HealthPickup;
+                if (armorPickup != null)
+                    _cachedArmorVFX = armorPickup.armorVFX;
             }
             return _cachedArmorVFX;
         }
@@ -419,17 +419,17 @@ namespace LoopTheGungeon.Content
             {
                 // Find only searches direct children. If no sprite is found under shrine_Base, the
                 // shrine's own sprite becomes the only outline part.
-                var a = transform.Find(OutlineWantedName);
-                if (a)
+                var baseTransform = transform.Find(OutlineWantedName);
+                if (baseTransform)
                 {
-                    var spr = a.GetComponent<tk2dBaseSprite>();
+                    var spr = baseTransform.GetComponent<tk2dBaseSprite>();
                     if (spr)
                     {
                         _outlineParts.Add(spr);
                         return;
                     }
 
-                    spr = a.GetComponentInChildren<tk2dBaseSprite>(true);
+                    spr = baseTransform.GetComponentInChildren<tk2dBaseSprite>(true);
                     if (spr)
                     {
                         _outlineParts.Add(spr);
@@ -512,7 +512,7 @@ namespace LoopTheGungeon.Content
             return LoopManager.CanUseMasteryShrineThisFloor1(p);
         }
 
-        /* Input Prompts & 3-Choice Logic */
+        /* Input Prompts */
 
         private IEnumerator PromptChooseOneMrToOffer(PlayerController p, int eligibleMask, Action<int> onPickedIdx0)
         {
@@ -896,7 +896,7 @@ namespace LoopTheGungeon.Content
 
             float before = p.healthHaver.Armor;
             // The floor at 1 means paying never strips the last armor point.
-            float after = Mathf.Max(1f, before - (float)armorCost);
+            float after = Mathf.Max(1f, before - armorCost);
 
             p.healthHaver.Armor = after;
         }
@@ -1158,10 +1158,10 @@ namespace LoopTheGungeon.Content
             if (!p) return;
             var pickup = PickupObjectDatabase.GetById(pickupId);
             // An id with no pickup drops nothing.
-            if (!(bool)pickup) return;
+            if (!pickup) return;
 
             Vector2 center = p.CenterPosition;
-            LootEngine.SpawnItem(pickup.gameObject, (Vector3)center, Vector2.zero, 0f, true, false, false);
+            LootEngine.SpawnItem(pickup.gameObject, center, Vector2.zero, 0f, true, false, false);
             LootEngine.DoDefaultItemPoof(center);
         }
         /// <summary>
@@ -1367,7 +1367,7 @@ namespace LoopTheGungeon.Content
                 try
                 {
                     var chest = Chest.Spawn(prefab, cell, room, true);
-                    if (!(bool)chest)
+                    if (!chest)
                         continue;
 
                     if (chest.lootTable != null)
@@ -1545,7 +1545,7 @@ namespace LoopTheGungeon.Content
         /// </summary>
         private IEnumerator PresentPendingMilestonesCR(PlayerController p)
         {
-            if (!p || !(bool)TalkPoint)
+            if (!p || !TalkPoint)
                 yield break;
 
             int pid = p.PlayerIDX;
@@ -1554,12 +1554,12 @@ namespace LoopTheGungeon.Content
 
             // A milestone already shown whose chest found no open slot is granted again here,
             // before the new titles; its bit is still unset.
-            var shown = p.gameObject.GetOrAddComponent<ShrineCreditSpendMarker>();
-            int retryUpTo = queued && q.Count > 0 ? q[0].Milestone - 5 : shown.LastTitleMilestoneShown;
+            var spendMarker = p.gameObject.GetOrAddComponent<ShrineCreditSpendMarker>();
+            int retryUpTo = queued && q.Count > 0 ? q[0].Milestone - 5 : spendMarker.LastTitleMilestoneShown;
             for (int ms = 5; ms <= retryUpTo; ms += 5)
             {
                 if (!IsSupportedMilestone(ms)) continue;
-                try { TryGrantSpendTierReward(p, shown, ms); }
+                try { TryGrantSpendTierReward(p, spendMarker, ms); }
                 catch (Exception ex) { Debug.LogException(ex); }
             }
 
@@ -1586,7 +1586,7 @@ namespace LoopTheGungeon.Content
                 }
 
                 string msg =
-                    $"*-- --- {{{"wj"}}}MASTERY TITLE REACHED{{w}} --- --*\n\n" +
+                    "*-- --- {wj}MASTERY TITLE REACHED{w} --- --*\n\n" +
                     $"{item.RankPrefix}: {item.Title}\n\n" +
                     $"{item.Line}";
 
@@ -1612,12 +1612,12 @@ namespace LoopTheGungeon.Content
             uniqueCount = Mathf.Clamp(uniqueCount, 0, MR_COUNT);
             switch (uniqueCount)
             {
-                case 1: return $"{{{"wj"}}}meager{{w}}";
-                case 2: return $"{{{"wj"}}}modest{{w}}";
-                case 3: return $"{{{"wj"}}}formidable{{w}}";
-                case 4: return $"{{{"wj"}}}powerful{{w}}";
-                case 5: return $"{{{"wj"}}}mythical{{w}}";
-                case 6: return $"{{{"wj"}}}impossible{{w}}";
+                case 1: return "{wj}meager{w}";
+                case 2: return "{wj}modest{w}";
+                case 3: return "{wj}formidable{w}";
+                case 4: return "{wj}powerful{w}";
+                case 5: return "{wj}mythical{w}";
+                case 6: return "{wj}impossible{w}";
                 default: return "unknown";
             }
         }
@@ -1642,15 +1642,15 @@ namespace LoopTheGungeon.Content
         {
             switch (pickupId)
             {
-                case 469: return $"{{{"wj"}}}Mastery{{w}} of the {{{"wj"}}}Keep{{w}}";
-                case 471: return $"{{{"wj"}}}Mastery{{w}} of the {{{"wj"}}}Gungeon{{w}}";
-                case 468: return $"{{{"wj"}}}Mastery{{w}} of the {{{"wj"}}}Mines{{w}}";
-                case 470: return $"{{{"wj"}}}Mastery{{w}} of the {{{"wj"}}}Hollow{{w}}";
-                case 467: return $"{{{"wj"}}}Mastery{{w}} of the {{{"wj"}}}Forge{{w}}";
+                case 469: return "{wj}Mastery{w} of the {wj}Keep{w}";
+                case 471: return "{wj}Mastery{w} of the {wj}Gungeon{w}";
+                case 468: return "{wj}Mastery{w} of the {wj}Mines{w}";
+                case 470: return "{wj}Mastery{w} of the {wj}Hollow{w}";
+                case 467: return "{wj}Mastery{w} of the {wj}Forge{w}";
                 default:
                     if (pickupId == LoopManager.HellMasterRoundId)
-                        return $"{{{"wj"}}}Mastery{{w}} of {{{"wj"}}}Hell{{w}}";
-                    return $"{{{"wj"}}}Mastery{{w}}";
+                        return "{wj}Mastery{w} of {wj}Hell{w}";
+                    return "{wj}Mastery{w}";
             }
         }
 
@@ -1673,7 +1673,7 @@ namespace LoopTheGungeon.Content
             return "The shrine finds no mastery in your memories.\n\n";
         }
 
-        /* Shrine Badges (Orbital Pips vs Heraldic Sigils) */
+        /* Shrine Badges */
 
         private static bool IsLeadLegendUnlocked()
         {
@@ -2121,13 +2121,13 @@ namespace LoopTheGungeon.Content
 
                     ProcessNewMilestones(p, m);
 
-                    // NOTE: Persist AFTER this offer (inclusive floor count).
+                    // Persist after this offer (inclusive floor count).
                     try
                     {
                         // A loop offset of 0 or less writes nothing.
-                        int floor1Now = Mathf.Max(0, Plugin.GlobalLoopOffset);
-                        if (floor1Now > 0)
-                            LoopManager.ResumeDisk.Mark(floor1Now);
+                        int loopOffset = Mathf.Max(0, Plugin.GlobalLoopOffset);
+                        if (loopOffset > 0)
+                            LoopManager.ResumeDisk.Mark(loopOffset);
                     }
                     catch { }
 
@@ -2184,7 +2184,7 @@ namespace LoopTheGungeon.Content
                 _nextVisualPoll = 0f;
                 RefreshVisualsNow(forceClearIfNone: true);
 
-                // NOTE: Present and grant any newly unlocked title transactions now (once).
+                // Present and grant any newly unlocked title transactions now (once).
                 yield return StartCoroutine(PresentPendingMilestonesCR(p));
             }
             finally
