@@ -1064,7 +1064,7 @@ namespace LoopTheGungeon.Core
             // credits spent gives "v=1|r=2,0|c=5,0,0,0,0,0,0,0". The version part is skipped when
             // read back.
             _offeredMasteriesPayload =
-                $"v={1}" +
+                $"v={RunMetaVersion}" +
                 $"|r={Mathf.Max(0, p1Rage)},{Mathf.Max(0, p2Rage)}" +
                 $"|c={p1Spent},{p2Spent},{p1Title},{p2Title},{p1Reward},{p2Reward},{p1Choices},{p2Choices}";
 
@@ -1082,7 +1082,7 @@ namespace LoopTheGungeon.Core
         /// Slot order fixes the bit in the inventory mask and the row in _mrConsumedThisLoop. Slot
         /// 5 is filled by SetHellMasterRoundId.
         /// </summary>
-        internal static readonly int[] MASTER_ROUND_IDS = new int[6]
+        internal static readonly int[] MASTER_ROUND_IDS = new int[MR_COUNT]
         {
             469,
             471,
@@ -1107,7 +1107,7 @@ namespace LoopTheGungeon.Core
 
         /// <summary>
         /// Bit k is set when MASTER_ROUND_IDS[k] is held. Example: holding 469 and 467 sets bits 0
-        /// and 4, giving 17. The scan stops early once all 63 bits are set.
+        /// and 4, giving 17. The scan stops early once all six bits are set.
         /// </summary>
         public static int GetMasterRoundMaskFromInventory(PlayerController p)
         {

@@ -208,7 +208,7 @@ namespace LoopTheGungeon.Core
         {
             get
             {
-                return Mathf.Max(0, 6);
+                return Mathf.Max(0, LoopManager.MR_COUNT);
             }
         }
 
@@ -228,7 +228,7 @@ namespace LoopTheGungeon.Core
             // Zero and negative readings count as no time. Positive values are taken as seconds
             // unchanged.
             if (timePlayedStat <= 0f) return 0.0;
-            return (double)timePlayedStat;
+            return timePlayedStat;
         }
 
         /// <summary>
@@ -1145,7 +1145,7 @@ namespace LoopTheGungeon.Core
             return BossCategory.Secret;
         }
 
-        private static void PrintBossesByCategoryFromBossMap(string c,
+        private static void PrintBossesByCategoryFromBossMap(string colorHex,
                     Dictionary<string, int> bossKills,
                     Dictionary<string, string> bossFirstSeenName,
                     int ratPunchoutWins)
@@ -1154,7 +1154,7 @@ namespace LoopTheGungeon.Core
             {
                 if (bossKills == null || bossKills.Count == 0)
                 {
-                    ETGModConsole.Log("<color=" + c + ">[BOSS KILLS]</color> <color=#FFFFFF>No Bosses defeated</color>", false);
+                    ETGModConsole.Log("<color=" + colorHex + ">[BOSS KILLS]</color> <color=#FFFFFF>No Bosses defeated</color>", false);
                     return;
                 }
 
@@ -1175,10 +1175,9 @@ namespace LoopTheGungeon.Core
                                         : bossKey;
 
                     string key = NormalizeBossGroupNameFromKeyOrName(bossKey, displayName);
-                    string groupKey = key;
                     // Groups missing from BossGroupToCategory go to Custom rather than Secret.
-                    BossCategory cat = (BossGroupToCategory.ContainsKey(groupKey) || groupKey.Equals("Trigger Twins", StringComparison.OrdinalIgnoreCase) || groupKey.Equals("Glitched Lich", StringComparison.OrdinalIgnoreCase))
-                                        ? CategoryForGroupName(groupKey) : BossCategory.Custom;
+                    BossCategory cat = (BossGroupToCategory.ContainsKey(key) || key.Equals("Trigger Twins", StringComparison.OrdinalIgnoreCase) || key.Equals("Glitched Lich", StringComparison.OrdinalIgnoreCase))
+                                        ? CategoryForGroupName(key) : BossCategory.Custom;
 
                     Dictionary<string, int> catMap;
                     if (!map.TryGetValue(cat, out catMap)) { catMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase); map[cat] = catMap; }
@@ -1197,7 +1196,7 @@ namespace LoopTheGungeon.Core
                         total += Mathf.Max(0, kvKills);
                 }
 
-                ETGModConsole.Log($"<color={c}>[BOSS KILLS]</color> <color=#FFFFFF>Total Bosses defeated = {total}</color>", false);
+                ETGModConsole.Log($"<color={colorHex}>[BOSS KILLS]</color> <color=#FFFFFF>Total Bosses defeated = {total}</color>", false);
 
                 BossCategory[] order = new BossCategory[]
                 {
@@ -1225,7 +1224,7 @@ namespace LoopTheGungeon.Core
 
                     string title = CategoryTitleCompact(cat);
                     string bossLine = FormatBossLine(list, cat, ratPunchoutWins);
-                    ETGModConsole.Log("<color=" + c + ">[" + title + "]</color> <color=#FFFFFF>" + bossLine + "</color>", false);
+                    ETGModConsole.Log("<color=" + colorHex + ">[" + title + "]</color> <color=#FFFFFF>" + bossLine + "</color>", false);
                 }
             }
             catch { }
