@@ -27,9 +27,8 @@ namespace LoopTheGungeon.Content
 
                 var d = gm.Dungeon;
                 if (d == null) return;
-                // Only the floor whose tileset id equals 64 gets the button; every other floor
-                // returns untouched.
-                if (d.tileIndices.tilesetId != (GlobalDungeonData.ValidTilesets)64) return;
+                // Only the Forge floor gets the button; every other floor returns untouched.
+                if (d.tileIndices.tilesetId != GlobalDungeonData.ValidTilesets.FORGEGEON) return;
 
                 // The cache is tried only once per attempt flag, so clearing the flag here lets a
                 // destroyed prefab, or one that was never found, be looked up again on this floor.

@@ -75,8 +75,8 @@ namespace LoopTheGungeon.Content
         public float GetDistanceToPoint(Vector2 point)
         {
             // Falls back from TalkPoint to the sprite centre, then to the transform.
-            Vector2 vector = (TalkPoint ? (Vector2)TalkPoint.position : (this.sprite ? this.sprite.WorldCenter : (Vector2)base.transform.position));
-            return Vector2.Distance(point, vector);
+            Vector2 talkPosition = (TalkPoint ? (Vector2)TalkPoint.position : (this.sprite ? this.sprite.WorldCenter : (Vector2)base.transform.position));
+            return Vector2.Distance(point, talkPosition);
         }
 
         private void SetOutline(bool on)

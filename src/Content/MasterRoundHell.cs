@@ -19,10 +19,10 @@ namespace LoopTheGungeon.Content
             //Refers to an embedded png in the project. Make sure to embed your resources! Google "Embedded Resource" for how to do it.
             string resourceName = "LoopTheGungeon/Resources/HellRound/master_token_hell";
 
-            //The second step - Create a new GameObject that will be your prefab object.
+            //Create a new GameObject that will be your prefab object.
             GameObject obj = new GameObject(itemName);
 
-            //The third step - Add the component the GameObject. 
+            //Add the component the GameObject. 
             var item = obj.AddComponent<MasterRoundHell>();
             string shortDesc = "Sixth Chamber";
             string longDesc = "This impossible artifact indicates mastery of the final chamber." +
@@ -44,7 +44,7 @@ namespace LoopTheGungeon.Content
             item.IsMasteryToken = true;
             item.ShouldBeExcludedFromShops = true;
             item.ForcedPositionInAmmonomicon = 4;
-            ChamberGunAPI.AddAsChamberGunMastery(item, "LoopTheGungeon", 128);
+            ChamberGunAPI.AddAsChamberGunMastery(item, "LoopTheGungeon", (int)GlobalDungeonData.ValidTilesets.HELLGEON);
             item.AddItemToSynergy(CustomSynergyType.BULLET_TIME);
             item.AddItemToSynergy(CustomSynergyType.MIDAS);
             // The id is read only after SetupItem has run and is shared with LoopManager and the
