@@ -221,16 +221,12 @@ namespace LoopTheGungeon.Patches
                 GameObject gameObj = null;
                 try
                 {
-                    GameObject rolled;
-
                     if (!pickGun)
-                        rolled = rm.GetItemForPlayer(p, rm.ItemsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED)
+                        gameObj = rm.GetItemForPlayer(p, rm.ItemsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED)
                             ?? rm.GetItemForPlayer(p, rm.GunsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED);
                     else
-                        rolled = rm.GetItemForPlayer(p, rm.GunsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED)
+                        gameObj = rm.GetItemForPlayer(p, rm.GunsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED)
                             ?? rm.GetItemForPlayer(p, rm.ItemsLootTable, q, null, false, null, false, null, false, RewardManager.RewardSource.UNSPECIFIED);
-
-                    gameObj = rolled;
                 }
                 catch
                 {
@@ -304,8 +300,8 @@ namespace LoopTheGungeon.Patches
                     continue;
                 }
 
-                GameObject comp = RollDragunRewardPrefab(rm, p);
-                if (!comp) continue;
+                GameObject prefab = RollDragunRewardPrefab(rm, p);
+                if (!prefab) continue;
 
                 // Index 1 drops at pos + (1.25, 0). Indexes from 4 upward get a random point
                 // within 0.75 units.
@@ -315,7 +311,7 @@ namespace LoopTheGungeon.Patches
 
                 // This goes through the patched SpawnItem, but rolled items never carry the shell
                 // id, so the prefix passes them through.
-                LootEngine.SpawnItem(comp, dropPos.ToVector3ZUp(0f), Vector2.zero, 0f, true, true, false);
+                LootEngine.SpawnItem(prefab, dropPos.ToVector3ZUp(0f), Vector2.zero, 0f, true, true, false);
                 LootEngine.DoDefaultItemPoof(dropPos, false, false);
             }
         }

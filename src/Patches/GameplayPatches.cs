@@ -5,7 +5,6 @@ using LoopTheGungeon.Core;
 
 namespace LoopTheGungeon.Patches
 {
-    // --- PAST DETECTION PATCH ---
     [HarmonyPatch(typeof(GameManager), nameof(GameManager.LoadCustomLevel))]
     public static class PastDetectionPatch
     {

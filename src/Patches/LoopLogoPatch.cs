@@ -24,18 +24,18 @@ namespace LoopTheGungeon.Patches
             {
                 if (!__instance) return;
 
-                dfGUIManager gm = __instance.GetComponentInChildren<dfGUIManager>(true);
-                if (!gm) return;
+                dfGUIManager guiManager = __instance.GetComponentInChildren<dfGUIManager>(true);
+                if (!guiManager) return;
 
-                dfControl ttControl = __instance.TitleCard;
-                if (!ttControl) return;
+                dfControl titleCard = __instance.TitleCard;
+                if (!titleCard) return;
 
                 var existing = GameObject.Find(ROOT_NAME);
                 if (!existing)
                 {
                     GameObject go = new GameObject(ROOT_NAME);
-                    go.transform.SetParent(gm.transform, false);
-                    go.layer = gm.gameObject.layer;
+                    go.transform.SetParent(guiManager.transform, false);
+                    go.layer = guiManager.gameObject.layer;
 
                     var sprite = go.AddComponent<dfTextureSprite>();
                     sprite.IsVisible = true;
@@ -52,7 +52,7 @@ namespace LoopTheGungeon.Patches
                     Texture2D first = ModTextures.TitleScreen.Looper1Tex;
                     // Shows the first frame right away so the sprite is not blank before the
                     // animator's first Update.
-                    if ((bool)first) sprite.Texture = first;
+                    if (first) sprite.Texture = first;
 
                     var anim = go.GetComponent<LoopLogoAnimator>();
                     if (!anim) anim = go.AddComponent<LoopLogoAnimator>();
@@ -73,7 +73,7 @@ namespace LoopTheGungeon.Patches
                     anim.UseUnscaledTime = true;
 
                     var sync = go.AddComponent<LoopLogoFadeSync>();
-                    sync.Source = ttControl;
+                    sync.Source = titleCard;
                     sync.Target = sprite;
 
                     return;
@@ -82,12 +82,12 @@ namespace LoopTheGungeon.Patches
                 // Rebinds the existing components, since the previous title card they pointed at
                 // may no longer exist.
                 var anim2 = existing.GetComponent<LoopLogoAnimator>();
-                if ((bool)anim2) anim2.Target = existing.GetComponent<dfTextureSprite>();
+                if (anim2) anim2.Target = existing.GetComponent<dfTextureSprite>();
 
                 var sync2 = existing.GetComponent<LoopLogoFadeSync>();
-                if ((bool)sync2)
+                if (sync2)
                 {
-                    sync2.Source = ttControl;
+                    sync2.Source = titleCard;
                     sync2.Target = existing.GetComponent<dfTextureSprite>();
                 }
             }

@@ -211,9 +211,9 @@ namespace LoopTheGungeon.Patches
                 if (Scaling.DebugSpam)
                 {
                     bool changed = st.LastDesired != desired || st.LastLoops != loops || Mathf.Abs(st.LastMult - mult) > 0.0001f;
-                    bool clamped = before != desired;
+                    bool rewritten = before != desired;
 
-                    if (!changed && !clamped) return;
+                    if (!changed && !rewritten) return;
 
                     float now = Time.realtimeSinceStartup;
                     if (now < st.NextLogRealtime) return;
@@ -418,9 +418,9 @@ namespace LoopTheGungeon.Patches
                 if (Scaling.DebugSpam)
                 {
                     bool changed = st.LastDesired != desired || st.LastLoops != loops || Mathf.Abs(st.LastMult - mult) > 0.0001f;
-                    bool clamped = before != desired;
+                    bool rewritten = before != desired;
 
-                    if (!changed && !clamped) return;
+                    if (!changed && !rewritten) return;
 
                     float now = Time.realtimeSinceStartup;
                     if (now < st.NextLogRealtime) return;

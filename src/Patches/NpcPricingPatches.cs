@@ -105,9 +105,9 @@ namespace LoopTheGungeon.Patches
                     // The Last* fields change only when a line is logged, so a change hidden by
                     // the one-second limit is reported on a later set.
                     bool changed = st.LastDesired != desired || st.LastLoops != loops || Mathf.Abs(st.LastMult - mult) > 0.0001f;
-                    bool clamped = before != desired;
+                    bool rewritten = before != desired;
 
-                    if (!changed && !clamped) return;
+                    if (!changed && !rewritten) return;
 
                     float now = Time.realtimeSinceStartup;
                     if (now < st.NextLogRealtime) return;
@@ -278,9 +278,9 @@ namespace LoopTheGungeon.Patches
                 if (!string.Equals(fsmName, "Dungeon FSM", StringComparison.Ordinal)) return;
 
                 string goName = go.name ?? string.Empty;
-                bool isGun = goName.IndexOf("NPC_GunslingKing(Clone)", StringComparison.OrdinalIgnoreCase) >= 0
+                bool isGunsling = goName.IndexOf("NPC_GunslingKing(Clone)", StringComparison.OrdinalIgnoreCase) >= 0
                           || goName.IndexOf("NPC_Manservantes(Clone)", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (!isGun) return;
+                if (!isGunsling) return;
 
                 TalkDoerLite talk = go.GetComponent<TalkDoerLite>();
                 if (!talk) return;
@@ -365,9 +365,9 @@ namespace LoopTheGungeon.Patches
                 if (Scaling.DebugSpam)
                 {
                     bool changed = st.LastDesired != desired || st.LastLoops != loops || Mathf.Abs(st.LastMult - mult) > 0.0001f;
-                    bool clamped = before != desired;
+                    bool rewritten = before != desired;
 
-                    if (!changed && !clamped) return;
+                    if (!changed && !rewritten) return;
 
                     float now = Time.realtimeSinceStartup;
                     if (now < st.NextLogRealtime) return;

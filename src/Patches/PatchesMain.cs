@@ -61,17 +61,17 @@ namespace LoopTheGungeon.Patches
 
             // When the setting reads "Yeah", the cap is removed; any other value, a missing config
             // or an error restores a cap that this mod removed earlier.
-            bool wantCap;
+            bool disableCap;
             try
             {
-                wantCap = GunfigManager.gunfig != null && GunfigManager.gunfig.Value("Break DPS cap") == "Yeah";
+                disableCap = GunfigManager.gunfig != null && GunfigManager.gunfig.Value("Break DPS cap") == "Yeah";
             }
             catch
             {
-                wantCap = false;
+                disableCap = false;
             }
 
-            ApplyToBoss(__instance, wantCap, wantCap);
+            ApplyToBoss(__instance, disableCap, disableCap);
         }
 
         /// <summary>
@@ -470,7 +470,7 @@ namespace LoopTheGungeon.Patches
             {
                 var pi = list[i];
                 if (pi == null) continue;
-                if (((PickupObject)pi).PickupObjectId == ClonePickupId) return true;
+                if (pi.PickupObjectId == ClonePickupId) return true;
             }
             return false;
         }

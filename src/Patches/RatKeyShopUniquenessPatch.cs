@@ -142,7 +142,7 @@ namespace LoopTheGungeon.Patches
         }
 
         // ============================================================
-        // 1) Prevent cursed/locked ratkey spawn when you already OR coop partner has it
+        // Prevent cursed/locked ratkey spawn when you already OR coop partner has it
         // ============================================================
         [HarmonyLib.HarmonyPatch(typeof(ShopItemController), "InitializeInternal")]
         private static class ShopItemController_InitializeInternal_RatKeyLock
@@ -173,7 +173,7 @@ namespace LoopTheGungeon.Patches
         }
 
         // ============================================================
-        // 2) If ANY player picks up the key (or it drops), re-evaluate the shop
+        // If ANY player picks up the key (or it drops), re-evaluate the shop
         //    This ensures "pick up broke the shop before you even get to claim it" is fixed,
         //    and "PlayerOther dropped it -> unlock shop again" works.
         // ============================================================

@@ -316,10 +316,7 @@ namespace Mod.Patches
                 // Waits one frame so the fire effects start before the loop logic runs.
                 yield return null;
 
-                // ==========================================
-                // >>>> LOOP ONLY <<<<
                 // No death triggers, no CrossActScene, pure loop logic
-                // ==========================================
                 if (hasTargetedPlayer && targetedPlayer != null && !_loopShotTriggeredThisClockhair)
                 {
                     _loopShotTriggeredThisClockhair = true;
