@@ -120,11 +120,11 @@ public static class HellRage
                     particleCounter += BraveTime.DeltaTime * 40f;
                     if (particleCounter > 1f)
                     {
-                        int num = Mathf.FloorToInt(particleCounter);
+                        int particleCount = Mathf.FloorToInt(particleCounter);
                         particleCounter %= 1f;
 
                         GlobalSparksDoer.DoRandomParticleBurst(
-                            num,
+                            particleCount,
                             player.sprite.WorldBottomLeft.ToVector3ZisY(0f),
                             player.sprite.WorldTopRight.ToVector3ZisY(0f),
                             Vector3.up,

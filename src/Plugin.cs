@@ -101,7 +101,6 @@ namespace LoopTheGungeon
             // no level generation happens.
             try { ScalingRefresh.EnsureDriver(); } catch { }
 
-            // --- Gunfig: build config ---
             try { GunfigManager.Init(); }
             catch (Exception ex) { Logger.LogError("[" + NAME + "] Gunfig init failed: " + ex); }
 

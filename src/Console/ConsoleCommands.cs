@@ -53,7 +53,7 @@ namespace LoopTheGungeon.Console
 		// ---------------------------------------------------------
 		// Logging Helper
 		// ---------------------------------------------------------
-		public static void Log(string text, string color = "#FFFFFF")
+		public static void Log(string text, string color = ColorNormal)
 		{
 			ETGModConsole.Log($"<color={color}>{text}</color>");
 		}

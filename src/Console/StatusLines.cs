@@ -160,9 +160,9 @@ namespace LoopTheGungeon.Console
                 var ec = ETGModConsole.Instance;
                 if (ec == null || ec.GUI == null) yield break;
                 if (ec.GUI.Children.Count <= 1) yield break;
-                var soupest = ec.GUI[1];
-                if (soupest == null) yield break;
-                soupest.Focus();
+                var focusTarget = ec.GUI[1];
+                if (focusTarget == null) yield break;
+                focusTarget.Focus();
             }
             catch { }
         }

@@ -37,8 +37,8 @@ namespace LoopTheGungeon.Console
             }
             // Offset = sin(t·3·speed + phase)·amp. With speed 1.5, that is 4.5 rad/s, a period of
             // about 1.4 s, and ±2 units at amp 2.
-            var amp = Mathf.Sin((Time.realtimeSinceStartup - _startTime) * 3f * _speed + _phaseOffset) * _amp;
-            Elem.Position = new Vector2(_basePos.x, _basePos.y + amp);
+            var offset = Mathf.Sin((Time.realtimeSinceStartup - _startTime) * 3f * _speed + _phaseOffset) * _amp;
+            Elem.Position = new Vector2(_basePos.x, _basePos.y + offset);
         }
     }
 

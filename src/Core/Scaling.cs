@@ -152,7 +152,7 @@ namespace LoopTheGungeon.Core
         }
         #endregion
 
-        #region Public API (Enemy multipliers – now dynamic config based)
+        #region Public API (Enemy multipliers)
         /// <summary>
         /// This is compound growth: 0.1 per loop at loop 3 gives 1.1^3 = 1.331. It ignores the
         /// floor position that HpMultiplier uses.

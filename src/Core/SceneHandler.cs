@@ -142,13 +142,13 @@ namespace LoopTheGungeon.Core
 
             try
             {
-                Scene activeBreachScene = SceneManager.GetActiveScene();
+                Scene activeScene = SceneManager.GetActiveScene();
 
-                if (!activeBreachScene.IsValid())
+                if (!activeScene.IsValid())
                     yield break;
 
                 bool activeSceneIsBreach =
-                    IsBreachScene(activeBreachScene.name);
+                    IsBreachScene(activeScene.name);
 
                 bool originalBreachSceneStillLoaded = false;
 

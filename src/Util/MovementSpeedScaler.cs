@@ -68,11 +68,11 @@ namespace LoopTheGungeon.Util
                 }
                 else
                 {
-                    bool vanillaStillHoldsCleanValue =
+                    bool stillHoldsLastWrite =
                         !float.IsNaN(marker.LastWrittenSpeed) &&
                         NearlyEqual(cur, marker.LastWrittenSpeed);
 
-                    if (vanillaStillHoldsCleanValue)
+                    if (stillHoldsLastWrite)
                     {
                         float prevMult = Sanitize(marker.AppliedMult, 1f);
                         // Example: base 5 under mult 1.2 was written as 6. Now 6 / 1.2 = 5, so a
@@ -120,11 +120,11 @@ namespace LoopTheGungeon.Util
                 float currentSpeed = Sanitize(actor.MovementSpeed, MIN);
 
                 float externalBase;
-                bool vanillaStillHoldsCleanValue =
+                bool stillHoldsLastWrite =
                     !float.IsNaN(marker.LastWrittenSpeed) &&
                     NearlyEqual(currentSpeed, marker.LastWrittenSpeed);
 
-                if (vanillaStillHoldsCleanValue)
+                if (stillHoldsLastWrite)
                 {
                     float prevMult = Sanitize(marker.AppliedMult, 1f);
                     externalBase = Sanitize(currentSpeed / prevMult, currentSpeed);

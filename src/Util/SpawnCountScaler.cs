@@ -120,10 +120,10 @@ namespace LoopTheGungeon.Util
         /// </summary>
         private static void EnsureRun()
         {
-            string rk = LoopManager.GetOrCreateRunGuid() ?? "";
-            if (!string.Equals(_runKey, rk, StringComparison.Ordinal))
+            string runKey = LoopManager.GetOrCreateRunGuid() ?? "";
+            if (!string.Equals(_runKey, runKey, StringComparison.Ordinal))
             {
-                _runKey = rk;
+                _runKey = runKey;
                 _initialScaledRoomKeys.Clear();
             }
         }
@@ -584,8 +584,8 @@ namespace LoopTheGungeon.Util
 
             // The key is recorded only after the pass ends. Early returns for empty or ineligible
             // waves leave the room open to a later attempt.
-            int rk = RoomKey(room);
-            if (_initialScaledRoomKeys.Contains(rk)) return;
+            int roomKey = RoomKey(room);
+            if (_initialScaledRoomKeys.Contains(roomKey)) return;
 
             List<AIActor> active = null;
             // RoomClear enemies decide the base wave. The before snapshot uses All so non-clear
@@ -638,7 +638,7 @@ namespace LoopTheGungeon.Util
                 );
             }
 
-            _initialScaledRoomKeys.Add(rk);
+            _initialScaledRoomKeys.Add(roomKey);
         }
 
         /// <summary>

@@ -255,7 +255,7 @@ namespace LoopTheGungeon.Util
             private const float LOCK_SECONDS = 0.5f;
             private static float _activeUntilRealtime;
 
-            public static void Arm(float seconds = 0.5f)
+            public static void Arm(float seconds = LOCK_SECONDS)
             {
                 // Arming only extends the window, never shortens it, with a minimum of 0.05s.
                 // Example: active until 10.0, Arm(0.2) at 9.0 keeps 10.0.
