@@ -316,10 +316,10 @@ namespace LoopTheGungeon.Content
             if (!sprite)
                 return 100f;
 
-            Vector3 vector = BraveMathCollege.ClosestPointOnRectangle(point, base.specRigidbody.UnitBottomLeft, base.specRigidbody.UnitDimensions);
+            Vector3 closestPoint = BraveMathCollege.ClosestPointOnRectangle(point, base.specRigidbody.UnitBottomLeft, base.specRigidbody.UnitDimensions);
             // Measured to the nearest point of the collider box, then divided by 1.5, so a raw gap
             // of 3 units reports as 2.
-            return Vector2.Distance(point, vector) / 1.5f;
+            return Vector2.Distance(point, closestPoint) / 1.5f;
         }
 
         public float GetOverrideMaxDistance()
